@@ -307,13 +307,13 @@ public class Puzzle : NetworkBehaviour
             // get all pooled objects that are of type PuzzlePiece and belong to the player that owns this puzzle
             List<PooledObject> pooledObjects = new List<PooledObject>();
 
-            if (SetupUI.Singleton.trainingMode == TrainingMode.NOOB)
+            if (SetupUI.Singleton.trainingMode == GameManager.TrainingMode.NOOB)
             {
-                pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == puzzleOwnerPooledObject.ownerId && x.type == PoolObjectTypes.PuzzlePiece);
+                pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == puzzleOwnerPooledObject.ownerId && x.type == puzzleOwnerPooledObject.type);
             }
             else
             {
-                pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.type == PoolObjectTypes.PuzzlePiece);
+                pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.type == PoolObjectTypes.Agent);
             }
 
             // get the percentage of the puzzle that should be filled
@@ -663,7 +663,7 @@ public class Puzzle : NetworkBehaviour
     {
         try
         {
-            if (puzzleOwnerId.Value != NetworkManager.SpawnManager.GetLocalPlayerObject().NetworkObjectId || SetupUI.Singleton.trainingMode != TrainingMode.NOOB) return;
+            if (puzzleOwnerId.Value != NetworkManager.SpawnManager.GetLocalPlayerObject().NetworkObjectId || SetupUI.Singleton.trainingMode != GameManager.TrainingMode.NOOB) return;
             // create new gameobject named PuzzlePiece_peek under peekShell
 
             GameObject puzzlePiecePeek = new GameObject($"{p.name}_peek")
@@ -933,7 +933,7 @@ public class Puzzle : NetworkBehaviour
 
                 if (IsOwner)
                 {
-                    List<PooledObject> pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.type == PoolObjectTypes.PuzzlePiece && x.ownerId == puzzleOwnerId.Value && x.networkObject.IsSpawned == false);
+                    List<PooledObject> pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.type == PoolObjectTypes.PuzzlePiece && x.ownerId == puzzleOwnerId.Value && x.spawned == false);
 
                     Explode(pooledObjects);
                 }

@@ -129,7 +129,7 @@ public partial class PuzzlePiece : NetworkBehaviour
     {
         trainingMode = GameManager.trainingMode;
         audioManager = LevelManager.Singleton.audioManager;
-        ownerPooledObject = LevelManager.Singleton.pooledObjects.Find(x => x.prefabId.Equals(name)); ;
+        ownerPooledObject = LevelManager.Singleton.pooledObjects.Find(x => x.networkObject.NetworkObjectId == ownerId.Value); ;
     }
 
     [ServerRpc(RequireOwnership = false)]
@@ -446,11 +446,11 @@ public partial class PuzzlePiece : NetworkBehaviour
 
         if (move == Vector2.zero)
         {
-            m_vector = Vector3.zero;
+            m_move = Vector3.zero;
             return;
         }
 
-        m_vector = new Vector3(
+        m_move = new Vector3(
                 move.x * speed * turnSpeed,
                 move.y * speed * turnSpeed,
                 startingPosition.Value.z

@@ -109,7 +109,7 @@ public class SetupUI : NetworkBehaviour
     [HeaderAttribute("------------Training Settings------------")]
     public GameManager.TrainingMode trainingMode = GameManager.TrainingMode.PIECE;
     [SerializeField]
-    public GameManager.TrainingPuzzlePieces trainingPuzzlePiece;
+    public GameManager.TrainingPuzzlePiece trainingPuzzlePiece;
 
     public GameManager.PuzzlePieceCount serverPvP
     {

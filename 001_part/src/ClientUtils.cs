@@ -1,0 +1,6 @@
+/// <summary>
+/// Helpers for the client side.
+/// </summary>
+public static class ClientUtils
+{
+}

@@ -1,0 +1,19 @@
+using System.Diagnostics;
+using PuzzleEQ;
+
+namespace Net.Helpers
+{
+    /// <summary>
+    /// Starts a dedicated game server process with its port, players per match, mode and access key.
+    /// </summary>
+    public static class ServerLauncher
+    {
+        public static Process Start(string serverExePath, ushort port, int players, GameManager.Mode mode, string access)
+        {
+            return Process.Start(new ProcessStartInfo(serverExePath, $"-port {port} -players {players} -mode {mode} -access {access}")
+            {
+                UseShellExecute = false
+            });
+        }
+    }
+}

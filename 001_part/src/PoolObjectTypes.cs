@@ -1,0 +1,7 @@
+public enum PoolObjectTypes
+{
+    Player,
+    Agent,
+    Puzzle,
+    PuzzlePiece
+}

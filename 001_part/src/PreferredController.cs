@@ -1,0 +1,5 @@
+public enum PreferredController
+{
+    LEFT,
+    RIGHT
+}

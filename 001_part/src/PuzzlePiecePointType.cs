@@ -1,0 +1,5 @@
+public enum PuzzlePiecePointType
+{
+    ADD,
+    REMOVE
+}

@@ -1,0 +1,10 @@
+public enum SceneToLoad
+{
+    Menu,
+    Host,
+    Trainee,
+    Server,
+    Lobby,
+    Shop,
+    Client
+}

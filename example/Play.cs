@@ -1,0 +1,113 @@
+// A person's side of the example: typed lines delivered as the Input System and the menu buttons would, and what
+// the screen would show.
+using System;
+using System.Globalization;
+using System.Linq;
+using PuzzleEQ;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+public static class Play
+{
+    static float Number(string[] words, int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
+
+    static Puzzlers LocalPuzzlers()
+    {
+        NetworkObject player = NetworkManager.Singleton == null ? null : NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject();
+        return player == null ? null : player.GetComponent<Puzzlers>();
+    }
+
+    static PuzzlerController Controller() => LocalPuzzlers()?.playerObject.GetComponent<PuzzlerController>();
+
+    /// <summary>
+    /// move x y, drag x y, press, trigger, next, previous, scroll ±1, pause, continue, peek, unpeek, exit, again,
+    /// or a mode name as the menu's buttons call InitializeGameMode.
+    /// </summary>
+    public static void Input(string line)
+    {
+        string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        switch (words[0])
+        {
+            case "move":
+            case "drag":
+                InputSystem.Perform(words[0], new Vector2(Number(words, 1), Number(words, 2)));
+                break;
+            case "press":
+                InputSystem.Perform("pressed");
+                InputSystem.Cancel("pressed");
+                break;
+            case "trigger":
+            case "next":
+            case "previous":
+                InputSystem.Perform(words[0]);
+                break;
+            case "scroll":
+                InputSystem.Perform("scroll", new Vector2(0, Number(words, 1)));
+                break;
+            case "pause":
+                InputSystem.Perform("settings");
+                break;
+            case "peek":
+                InputSystem.Perform("peek");
+                break;
+            case "unpeek":
+                InputSystem.Cancel("peek");
+                break;
+            case "continue":
+                LocalPuzzlers().canvasActions.ContinueGame();
+                break;
+            case "exit":
+                LocalPuzzlers().canvasActions.ExitGame();
+                break;
+            case "again":
+                LocalPuzzlers().canvasActions.PlayAgain();
+                break;
+            default:
+                if (Enum.TryParse(words[0], out GameManager.Mode mode))
+                {
+                    SetupUI.Singleton.InitializeGameMode(mode);
+                }
+                else
+                {
+                    Console.WriteLine("? " + line);
+                }
+                break;
+        }
+    }
+
+    /// <summary>
+    /// The local player's canvas shown: MAIN, GAME or PAUSE.
+    /// </summary>
+    public static string Canvas()
+    {
+        CanvasActions canvas = LocalPuzzlers()?.canvasActions;
+        if (canvas == null) return "";
+        if (canvas.PauseMenu.activeInHierarchy) return "PAUSE";
+        return canvas.mainCanvas.activeInHierarchy ? "MAIN" : canvas.gameCanvas.activeInHierarchy ? "GAME" : "";
+    }
+
+    /// <summary>
+    /// The scene, the canvas, the held piece with its place and target, the pieces in position and the score.
+    /// </summary>
+    public static string Screen()
+    {
+        NetworkManager network = NetworkManager.Singleton;
+        string role = network == null || !network.IsListening ? "offline" : network.IsHost ? "host" : network.IsServer ? "server" : "client";
+        string screen = $"[{SceneManager.GetActiveScene().name}] {role} | canvas {Canvas()}";
+        PuzzlerController controller = Controller();
+        if (controller == null) return screen;
+        Puzzle puzzle = LevelManager.Singleton == null ? null : LevelManager.Singleton.GetPuzzle(controller.matchId, LocalPuzzlers().NetworkObjectId);
+        if (puzzle == null) return screen;
+        screen += $" | puzzle {puzzle.puzzlePrefabId.Value} in position {puzzle.puzzle.Count(x => x.inPosition.Value)}/{puzzle.puzzle.Count} score {puzzle.scoreText.text}";
+        PuzzlePiece piece = controller.puzzlePiece;
+        if (piece != null)
+        {
+            Vector3 at = piece.transform.localPosition, target = piece.startingPosition.Value;
+            screen += $" | holding {piece.name} at ({at.x:0.00}, {at.y:0.00}) target ({target.x:0.00}, {target.y:0.00})";
+        }
+        return screen;
+    }
+}

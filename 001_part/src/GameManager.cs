@@ -55,10 +55,13 @@ namespace PuzzleEQ
             PUZZLE__001___PIECE__006
         }
 
+        /// <summary>
+        /// Mouse is the Desktop device.
+        /// </summary>
         public enum InputDeviceType
         {
-            Mouse,
             Desktop,
+            Mouse = Desktop,
             Mobile,
             XR
         }

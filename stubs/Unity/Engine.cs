@@ -34,7 +34,11 @@ namespace UnityEngine
         public static void Log(object message) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+        /// <summary>
+        /// The exception's type, message and the place it was thrown.
+        /// </summary>
+        public static void LogException(Exception exception) =>
+            Write(LogType.Exception, $"{exception.GetType().Name}: {exception.Message}\n{exception.StackTrace?.Split('\n')[0]}");
     }
 
     public static class Application

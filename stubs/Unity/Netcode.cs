@@ -121,7 +121,7 @@ namespace Unity.Netcode
                 if (CheckObjectVisibility != null && !CheckObjectVisibility(client)) hiddenFrom.Add(client);
             }
             NetworkManager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
-            foreach (NetworkBehaviour b in Behaviours()) b.OnNetworkSpawn();
+            foreach (NetworkBehaviour b in Behaviours()) PlayerLoop.Guard(b.OnNetworkSpawn);
         }
 
         public void Despawn(bool destroy = true)
@@ -129,7 +129,7 @@ namespace Unity.Netcode
             if (!IsSpawned) return;
             IsSpawned = false;
             NetworkManager.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
-            foreach (NetworkBehaviour b in Behaviours()) b.OnNetworkDespawn();
+            foreach (NetworkBehaviour b in Behaviours()) PlayerLoop.Guard(b.OnNetworkDespawn);
             IsPlayerObject = false;
             if (destroy) Destroy(gameObject);
         }

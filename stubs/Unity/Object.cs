@@ -58,7 +58,7 @@ namespace UnityEngine
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool asset;
-        bool activeSelf = true;
+        bool isActive = true;
         internal string sceneName;
 
         public string tag = "Untagged";
@@ -77,7 +77,7 @@ namespace UnityEngine
             PlayerLoop.objects.Add(this);
         }
 
-        internal void SetActiveQuietly(bool value) { activeSelf = value; }
+        internal void SetActiveQuietly(bool value) { isActive = value; }
 
         internal string scene
         {
@@ -85,14 +85,14 @@ namespace UnityEngine
             set { sceneName = value; }
         }
 
-        public bool activeInHierarchy => activeSelf && !destroyed && !asset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => isActive && !destroyed && !asset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         /// <summary>
         /// A prefab asset: never live itself (no messages, not found, kept over scene loads); Instantiate makes live copies.
         /// </summary>
         public static GameObject Prefab(string name) => new GameObject(name) { asset = true };
 
-        public bool active => activeSelf;
+        public bool activeSelf => isActive;
 
         internal void Attach(Component c)
         {
@@ -148,9 +148,9 @@ namespace UnityEngine
 
         public void SetActive(bool value)
         {
-            if (activeSelf == value) return;
+            if (isActive == value) return;
             List<GameObject> before = transform.Hierarchy().Where(g => g.activeInHierarchy).ToList();
-            activeSelf = value;
+            isActive = value;
             foreach (GameObject g in transform.Hierarchy())
             {
                 bool was = before.Contains(g);

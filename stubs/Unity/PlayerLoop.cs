@@ -187,7 +187,7 @@ namespace UnityEngine
             return methods[(type, method)] = found;
         }
 
-        static void Guard(Action action)
+        internal static void Guard(Action action)
         {
             try
             {
@@ -268,7 +268,7 @@ namespace UnityEngine
         static GameObject CloneObjects(GameObject source, Dictionary<Object, Object> map)
         {
             GameObject g = new GameObject(source.name) { tag = source.tag, layer = source.layer };
-            g.SetActiveQuietly(source.active);
+            g.SetActiveQuietly(source.activeSelf);
             g.transform.localPosition = source.transform.localPosition;
             g.transform.localRotation = source.transform.localRotation;
             g.transform.localScale = source.transform.localScale;

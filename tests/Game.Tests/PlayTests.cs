@@ -1,0 +1,123 @@
+using System.Linq;
+using PuzzleEQ;
+using UnityEngine;
+using Xunit;
+
+public class PlayTests
+{
+    [Fact]
+    public void SinglePlayerPuzzleIsPlayedThrough()
+    {
+        PuzzlePiece piece = World.Play(GameManager.Mode.NORMAL);
+        Puzzle puzzle = World.Puzzle;
+        Assert.Equal("puzzle.001", puzzle.puzzlePrefabId.Value.ToString());
+        Assert.Contains("/images/puzzles/puzzle.001.png", puzzle.puzzleConfiguration.sceneInformation[0].puzzles[0].textureURL);
+        Assert.Equal(3, puzzle.puzzle.Count(x => !x.inPosition.Value));
+
+        World.DragToTarget(piece);
+        Play.Input("press");
+        Assert.True(piece.inPosition.Value);
+        Assert.Matches("^[0-9]{9}$", puzzle.scoreText.text);
+        int score = int.Parse(puzzle.scoreText.text);
+        Assert.True(score > 0);
+
+        while (puzzle.puzzle.Any(x => !x.inPosition.Value))
+        {
+            World.Until(() => World.Controller.puzzlePiece != null && !World.Controller.puzzlePiece.inPosition.Value);
+            World.DragToTarget(World.Controller.puzzlePiece);
+            Play.Input("press");
+        }
+        Assert.True(puzzle.allPiecesInPosition.Value);
+        Assert.True(int.Parse(puzzle.scoreText.text) > score);
+        World.Until(() => World.Puzzle != null && World.Puzzle.puzzlePrefabId.Value.ToString() == "puzzle.002");
+    }
+
+    [Fact]
+    public void FillPercentageDecidesTheMovablePiecesPerMode()
+    {
+        World.Play(GameManager.Mode.JIGSAW);
+        Assert.All(World.Puzzle.puzzle, x => Assert.False(x.inPosition.Value));
+        World.Play(GameManager.Mode.NORMAL);
+        Assert.Equal(3, World.Puzzle.puzzle.Count(x => x.inPosition.Value));
+    }
+
+    [Fact]
+    public void APieceSnapsOnlyNearItsTargetAndStaysInTheBoundaries()
+    {
+        PuzzlePiece piece = World.Play(GameManager.Mode.NORMAL);
+        Vector3 target = piece.startingPosition.Value;
+        piece.transform.localPosition = target + new Vector3(0.06f, 0, 0);
+        Play.Input("press");
+        Assert.False(piece.inPosition.Value);
+
+        for (int i = 0; i < 40; i++)
+        {
+            Play.Input("drag 5000 5000");
+            PlayerLoop.Frame();
+        }
+        Assert.InRange(piece.transform.localPosition.x, 12.45f, 12.5f);
+        Assert.InRange(piece.transform.localPosition.y, 13.55f, 13.6f);
+
+        piece.transform.localPosition = target + new Vector3(0.04f, 0, 0);
+        Play.Input("press");
+        Assert.True(piece.inPosition.Value);
+        Assert.Equal(target, piece.transform.localPosition);
+    }
+
+    [Fact]
+    public void SelectorWrapsAroundTheUnplacedPieces()
+    {
+        World.Play(GameManager.Mode.JIGSAW);
+        PuzzlePieceSelectors selectors = World.Player.GetComponent<PuzzlePieceSelectors>();
+        PuzzlePiece first = selectors.puzzlePieces[0], last = selectors.puzzlePieces[5];
+        selectors.SetPlayerPuzzlePiece(0);
+        Play.Input("previous");
+        Assert.Same(last, World.Controller.puzzlePiece);
+        Play.Input("scroll 1");
+        Assert.Same(first, World.Controller.puzzlePiece);
+        Play.Input("scroll -1");
+        Assert.Same(last, World.Controller.puzzlePiece);
+    }
+
+    [Fact]
+    public void PopperSpeedFollowsPlacedPiecesWithinItsLimits()
+    {
+        World.Play(GameManager.Mode.TIMED);
+        Puzzle puzzle = World.Puzzle;
+        float start = puzzle.popperSpeed;
+        puzzle.HandlePopperSpeed(PuzzlePiecePointType.ADD);
+        Assert.True(puzzle.popperSpeed < start);
+        for (int i = 0; i < 20; i++) puzzle.HandlePopperSpeed(PuzzlePiecePointType.ADD);
+        Assert.Equal(puzzle.popperSpeedMin, puzzle.popperSpeed);
+        for (int i = 0; i < 20; i++) puzzle.HandlePopperSpeed(PuzzlePiecePointType.REMOVE);
+        Assert.Equal(puzzle.popperSpeedMax, puzzle.popperSpeed);
+
+        int placed = puzzle.puzzle.Count(x => x.inPosition.Value);
+        PlayerLoop.Run(puzzle.popperSpeedMax + 0.1f);
+        Assert.True(puzzle.puzzle.Count(x => x.inPosition.Value) < placed);
+    }
+
+    [Fact]
+    public void PauseStopsTimeAndContinueKeepsTheSpeed()
+    {
+        World.Play(GameManager.Mode.NORMAL);
+        CanvasActions canvas = World.Player.canvasActions;
+        Play.Input("pause");
+        Assert.Equal("PAUSE", Play.Canvas());
+        Assert.Equal(0, Time.timeScale);
+        Assert.Equal(GameManager.GameStates.Paused, GameManager.gameState);
+        Assert.Equal(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Piece"));
+
+        canvas.SetPuzzlePieceMoveSpeed(1.5f);
+        Play.Input("continue");
+        Assert.Equal(1, Time.timeScale);
+        Assert.Equal(GameManager.GameStates.Playing, GameManager.gameState);
+        Assert.Equal(15, PlayerPrefs.GetFloat("speed"));
+        Assert.NotEqual(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Piece"));
+
+        Play.Input("peek");
+        Assert.NotEqual(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Peek"));
+        Play.Input("unpeek");
+        Assert.Equal(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Peek"));
+    }
+}

@@ -121,3 +121,43 @@ public class PlayTests
         Assert.Equal(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Peek"));
     }
 }
+
+public class AudioTests
+{
+    [Fact]
+    public void MenuMusicFadesInAndPlacedPiecesPlayTheClipsInTurn()
+    {
+        World.Start("Menu", "--enigmaUrl", World.enigmaUrl);
+        World.Until(() => Play.Canvas() == "MAIN");
+        AudioSource source = LevelManager.Singleton.audioManager.GetComponent<AudioSource>();
+        Assert.Equal("menu", source.clip.name);
+        World.Until(() => source.volume >= 0.75f);
+
+        World.Play(GameManager.Mode.JIGSAW);
+        source = LevelManager.Singleton.audioManager.GetComponent<AudioSource>();
+        string[] clips = new string[3];
+        for (int i = 0; i < 3; i++)
+        {
+            if (i == 2) PlayerLoop.Run(5.1f);
+            World.Until(() => World.Controller.puzzlePiece != null && !World.Controller.puzzlePiece.inPosition.Value);
+            World.DragToTarget(World.Controller.puzzlePiece);
+            Play.Input("press");
+            clips[i] = source.oneShots.Last().name;
+        }
+        Assert.Equal(new[] { "piece1", "piece2", "piece1" }, clips);
+    }
+
+    [Fact]
+    public void ScorePanelShowsNineDigitsWhenScoresAreShown()
+    {
+        World.Play(GameManager.Mode.NORMAL);
+        GameViewer viewer = World.Player.canvasActions.canvasScorePlayer.GetComponent<GameViewer>();
+        viewer.SetScore(42);
+        Assert.Equal("000000042", viewer.score.text);
+        viewer.gameObject.SetActive(false);
+        Assert.Equal("000000000", viewer.score.text);
+        ScoreManager.Singleton.displayScore = false;
+        viewer.SetScore(7);
+        Assert.Equal("000000000", viewer.score.text);
+    }
+}

@@ -90,24 +90,34 @@ public static class Play
     }
 
     /// <summary>
-    /// The scene, the canvas, the held piece with its place and target, the pieces in position and the score.
+    /// The scene, the network role, the canvas, a server's clients and matches, the player's puzzle and score.
     /// </summary>
-    public static string Screen()
+    public static string Status()
     {
         NetworkManager network = NetworkManager.Singleton;
         string role = network == null || !network.IsListening ? "offline" : network.IsHost ? "host" : network.IsServer ? "server" : "client";
-        string screen = $"[{SceneManager.GetActiveScene().name}] {role} | canvas {Canvas()}";
-        PuzzlerController controller = Controller();
-        if (controller == null) return screen;
-        Puzzle puzzle = LevelManager.Singleton == null ? null : LevelManager.Singleton.GetPuzzle(controller.matchId, LocalPuzzlers().NetworkObjectId);
-        if (puzzle == null) return screen;
-        screen += $" | puzzle {puzzle.puzzlePrefabId.Value} in position {puzzle.puzzle.Count(x => x.inPosition.Value)}/{puzzle.puzzle.Count} score {puzzle.scoreText.text}";
-        PuzzlePiece piece = controller.puzzlePiece;
-        if (piece != null)
+        string status = $"[{SceneManager.GetActiveScene().name}] {role} | canvas {Canvas()}";
+        if (role == "server" && MatchManager.Singleton != null)
         {
-            Vector3 at = piece.transform.localPosition, target = piece.startingPosition.Value;
-            screen += $" | holding {piece.name} at ({at.x:0.00}, {at.y:0.00}) target ({target.x:0.00}, {target.y:0.00})";
+            status += $" | clients {network.ConnectedClientsIds.Count} matches {MatchManager.Singleton.matches.Count}";
         }
-        return screen;
+        PuzzlerController controller = Controller();
+        Puzzle puzzle = controller == null || LevelManager.Singleton == null ? null : LevelManager.Singleton.GetPuzzle(controller.matchId, LocalPuzzlers().NetworkObjectId);
+        if (puzzle != null)
+        {
+            status += $" | puzzle {puzzle.puzzlePrefabId.Value} in position {puzzle.puzzle.Count(x => x.inPosition.Value)}/{puzzle.puzzle.Count} score {puzzle.scoreText.text}";
+        }
+        return status;
+    }
+
+    /// <summary>
+    /// The status and the held piece with its place and target.
+    /// </summary>
+    public static string Screen()
+    {
+        PuzzlePiece piece = Controller()?.puzzlePiece;
+        if (piece == null) return Status();
+        Vector3 at = piece.transform.localPosition, target = piece.startingPosition.Value;
+        return Status() + $" | holding {piece.name} at ({at.x:0.00}, {at.y:0.00}) target ({target.x:0.00}, {target.y:0.00})";
     }
 }

@@ -36,7 +36,7 @@ public static class Program
                 Play.Input(line);
                 printAt = Time.frameCount + 10;
             }
-            string now = SceneManager.GetActiveScene().name + " " + Play.Canvas();
+            string now = Play.Status();
             if (now != shown || Time.frameCount == printAt)
             {
                 shown = now;

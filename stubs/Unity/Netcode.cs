@@ -225,7 +225,7 @@ namespace Unity.Netcode
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; private set; }
 
-        internal readonly List<ulong> ConnectedClientsIds = new List<ulong>();
+        public readonly List<ulong> ConnectedClientsIds = new List<ulong>();
         ulong nextClientId = 1;
 
         UnityTransport Transport => GetComponent<UnityTransport>();

@@ -70,7 +70,7 @@ namespace UnityEngine
             DateTime end = DateTime.UtcNow.AddSeconds(timeoutSeconds);
             while (!condition())
             {
-                if (DateTime.UtcNow > end || Application.quitRequested) return condition();
+                if (DateTime.UtcNow > end) return condition();
                 Frame();
                 if (context.posts.IsEmpty) Thread.Sleep(0);
             }

@@ -23,7 +23,7 @@ public static class Play
 
     /// <summary>
     /// move x y, drag x y, press, trigger, next, previous, scroll ±1, pause, continue, peek, unpeek, exit, again,
-    /// or a mode name as the menu's buttons call InitializeGameMode.
+    /// a mode name as the menu's buttons call InitializeGameMode, shop, and the shop's clicks: box n, piece n, buy.
     /// </summary>
     public static void Input(string line)
     {
@@ -65,6 +65,19 @@ public static class Play
             case "again":
                 LocalPuzzlers().canvasActions.PlayAgain();
                 break;
+            case "shop":
+                SetupUI.Singleton.StartShopper();
+                break;
+            case "box":
+                PuzzleBox.Singleton.puzzleBoxTransform.GetChild((int)Number(words, 1)).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                break;
+            case "piece":
+                UnityEngine.UI.Button piece = PuzzleBox.Singleton.puzzleBoxPiecesTransform.GetChild((int)Number(words, 1)).GetComponent<PuzzleBoxPiece>().button;
+                if (piece.interactable) piece.onClick.Invoke();
+                break;
+            case "buy":
+                PuzzleBox.Singleton.buyButton.onClick.Invoke();
+                break;
             default:
                 if (Enum.TryParse(words[0], out GameManager.Mode mode))
                 {
@@ -100,6 +113,16 @@ public static class Play
         if (role == "server" && MatchManager.Singleton != null)
         {
             status += $" | clients {network.ConnectedClientsIds.Count} matches {MatchManager.Singleton.matches.Count}";
+        }
+        if (PuzzleBox.Singleton != null && PuzzleBox.Singleton.isActiveAndEnabled)
+        {
+            status += $" | boxes {PuzzleBox.Singleton.puzzleBoxTransform.childCount} | pieces";
+            foreach (Transform child in PuzzleBox.Singleton.puzzleBoxPiecesTransform)
+            {
+                PuzzleBoxPiece piece = child.GetComponent<PuzzleBoxPiece>();
+                status += $" {piece.tokenId}{(piece.owned ? " owned" : piece.button.GetComponent<UnityEngine.UI.Image>().color == Color.green ? " in cart" : "")},";
+            }
+            status += " | " + PuzzleBox.Singleton.buyButtonText.text;
         }
         PuzzlerController controller = Controller();
         Puzzle puzzle = controller == null || LevelManager.Singleton == null ? null : LevelManager.Singleton.GetPuzzle(controller.matchId, LocalPuzzlers().NetworkObjectId);

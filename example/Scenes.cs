@@ -2,6 +2,7 @@
 // manager and the lasting services), each game scene's managers, and the Players, Puzzle and Puzzle Piece prefabs
 // with their components and children. None of the game's logic is here.
 using System;
+using System.IO;
 using PuzzleEQ;
 using TMPro;
 using Unity.Netcode;
@@ -15,13 +16,15 @@ using UnityEngine.XR.Interaction.Toolkit;
 
 public static class Scenes
 {
-    public static GameObject players, puzzle, puzzlePiece;
+    public static GameObject players, puzzle, puzzlePiece, puzzleBox, puzzleBoxPiece;
 
     /// <summary>
     /// Makes the prefabs and registers every scene; loading "Bootstrap" then starts the game with the settings.
     /// </summary>
     public static void Register(Action<SetupUI> settings)
     {
+        puzzleBox = PuzzleBox();
+        puzzleBoxPiece = PuzzleBoxPiece();
         players = Players();
         puzzle = Puzzle();
         puzzlePiece = PuzzlePiece();
@@ -141,7 +144,7 @@ public static class Scenes
         }
 
         canvasActions.mainCanvas = Child(rig, "Main Canvas", false);
-        canvasActions.mainCanvas.AddComponent<Menu>().puzzleBoxMenu = Child(canvasActions.mainCanvas, "Puzzle Box Menu", false);
+        canvasActions.mainCanvas.AddComponent<Menu>().puzzleBoxMenu = ShopMenu(canvasActions.mainCanvas);
         canvasActions.gameCanvas = Child(rig, "Game Canvas", false);
         canvasActions.loadingBar = Child(canvasActions.gameCanvas, "Loading Bar", false).AddComponent<Slider>();
         canvasActions.PauseMenu = Child(canvasActions.gameCanvas, "Pause Menu", false);
@@ -152,6 +155,48 @@ public static class Scenes
         canvasActions.canvasScorePlayer.AddComponent<GameViewer>().score = Child(canvasActions.canvasScorePlayer, "Score").AddComponent<TextMeshProUGUI>();
         canvasActions.canvasScoreHighest = Child(canvasActions.gameCanvas, "Score Highest");
         return controller;
+    }
+
+    /// <summary>
+    /// The shop's panel: its boxes (the shop's data), the current box's pieces and the Buy button.
+    /// </summary>
+    static GameObject ShopMenu(GameObject canvas)
+    {
+        GameObject menu = Child(canvas, "Puzzle Box Menu", false);
+        PuzzleBox box = menu.AddComponent<PuzzleBox>();
+        JsonUtility.FromJsonOverwrite(File.ReadAllText(Path.Combine(Resources.root, "Shop/PuzzleBox.json")), box);
+        box.puzzleBoxPrefab = puzzleBox;
+        box.puzzleBoxPiecePrefab = puzzleBoxPiece;
+        box.puzzleBoxTransform = Child(menu, "Boxes").transform;
+        box.puzzleBoxPiecesTransform = Child(menu, "Pieces").transform;
+        GameObject buy = Child(menu, "Buy");
+        box.buyButton = buy.AddComponent<Button>();
+        box.buyButton.onClick.AddPersistentListener(box, "BuyPUZZLR");
+        box.buyButtonText = Child(buy, "Label").AddComponent<TextMeshProUGUI>();
+        box.buyButtonText.text = "Cart (0)";
+        return menu;
+    }
+
+    static GameObject PuzzleBox()
+    {
+        GameObject root = GameObject.Prefab("Puzzle Box");
+        PuzzleViewer viewer = root.AddComponent<PuzzleViewer>();
+        viewer.rawImage = root.AddComponent<RawImage>();
+        viewer.puzzleText = Child(root, "Text").AddComponent<TextMeshProUGUI>();
+        root.AddComponent<Button>().onClick.AddPersistentListener(viewer, "FilterAvailableTokens");
+        return root;
+    }
+
+    static GameObject PuzzleBoxPiece()
+    {
+        GameObject root = GameObject.Prefab("Puzzle Box Piece");
+        PuzzleBoxPiece piece = root.AddComponent<PuzzleBoxPiece>();
+        piece.rawImage = Child(root, "Image").AddComponent<RawImage>();
+        GameObject button = Child(root, "Button");
+        button.AddComponent<Image>();
+        piece.button = button.AddComponent<Button>();
+        piece.button.onClick.AddPersistentListener(piece, "BuyPUZZLR");
+        return root;
     }
 
     static PuzzlerHand Hand(GameObject xr, string name, PreferredController controller, Vector3 position)

@@ -137,6 +137,7 @@ public class SetupUI : NetworkBehaviour
         logger.filterLogType = LogType.Error;
         Application.targetFrameRate = 60;
         shopCache = Application.persistentDataPath + "/chain.json";
+        dataFile = Application.persistentDataPath + "/player.dat";
         if (useTestServer)
         {
             shopPort = testServerListenPort;

@@ -23,7 +23,8 @@ public static class Play
 
     /// <summary>
     /// move x y, drag x y, press, trigger, next, previous, scroll ±1, pause, continue, peek, unpeek, exit, again,
-    /// a mode name as the menu's buttons call InitializeGameMode, shop, and the shop's clicks: box n, piece n, buy.
+    /// a mode name as the menu's buttons call InitializeGameMode, shop, and the shop's clicks: box n, piece n, buy; with
+    /// XR, point x y moves the preferred hand there.
     /// </summary>
     public static void Input(string line)
     {
@@ -43,6 +44,11 @@ public static class Play
             case "next":
             case "previous":
                 InputSystem.Perform(words[0]);
+                break;
+            case "point":
+                PuzzlerController xr = Controller();
+                xr.puzzlerHand.trackedReference.position = new Vector3(Number(words, 1), Number(words, 2), xr.puzzlerHand.trackedReference.position.z);
+                InputSystem.Perform("xr");
                 break;
             case "scroll":
                 InputSystem.Perform("scroll", new Vector2(0, Number(words, 1)));

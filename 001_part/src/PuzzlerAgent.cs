@@ -53,6 +53,7 @@ public class PuzzlerAgent : Agent
         controls.puzzle.drag.started += OnDragAction;
         controls.puzzle.drag.performed += OnDragAction;
         controls.puzzle.drag.canceled += OnDragAction;
+        controls.puzzle.Enable();
     }
 
     /// <summary>

@@ -19,7 +19,13 @@ public static class Play
         return player == null ? null : player.GetComponent<Puzzlers>();
     }
 
-    static PuzzlerController Controller() => LocalPuzzlers()?.playerObject.GetComponent<PuzzlerController>();
+    /// <summary>
+    /// Whose puzzle the screen shows: the scene's agent when training, else the local player.
+    /// </summary>
+    static Puzzlers Shown() => SceneManager.GetActiveScene().name == "Trainee"
+        ? UnityEngine.Object.FindObjectsOfType<Puzzlers>().FirstOrDefault(x => x.isAgent) : LocalPuzzlers();
+
+    static PuzzlerController Controller() => Shown()?.playerObject.GetComponent<PuzzlerController>();
 
     /// <summary>
     /// move x y, drag x y, press, trigger, next, previous, scroll ±1, pause, continue, peek, unpeek, exit, again,
@@ -131,7 +137,7 @@ public static class Play
             status += " | " + PuzzleBox.Singleton.buyButtonText.text;
         }
         PuzzlerController controller = Controller();
-        Puzzle puzzle = controller == null || LevelManager.Singleton == null ? null : LevelManager.Singleton.GetPuzzle(controller.matchId, LocalPuzzlers().NetworkObjectId);
+        Puzzle puzzle = controller == null || LevelManager.Singleton == null ? null : LevelManager.Singleton.GetPuzzle(controller.matchId, Shown().NetworkObjectId);
         if (puzzle != null)
         {
             status += $" | puzzle {puzzle.puzzlePrefabId.Value} in position {puzzle.puzzle.Count(x => x.inPosition.Value)}/{puzzle.puzzle.Count} score {puzzle.scoreText.text}";
@@ -144,9 +150,11 @@ public static class Play
     /// </summary>
     public static string Screen()
     {
-        PuzzlePiece piece = Controller()?.puzzlePiece;
-        if (piece == null) return Status();
+        PuzzlerController controller = Controller();
+        PuzzlePiece piece = controller?.puzzlePiece;
+        string agent = controller != null && controller.isAgent ? $" | agent reward {controller.GetComponent<PuzzlerAgent>().GetCumulativeReward():0.00} episodes {controller.GetComponent<PuzzlerAgent>().CompletedEpisodes}" : "";
+        if (piece == null) return Status() + agent;
         Vector3 at = piece.transform.localPosition, target = piece.startingPosition.Value;
-        return Status() + $" | holding {piece.name} at ({at.x:0.00}, {at.y:0.00}) target ({target.x:0.00}, {target.y:0.00})";
+        return Status() + agent + $" | holding {piece.name} at ({at.x:0.00}, {at.y:0.00}) target ({target.x:0.00}, {target.y:0.00})";
     }
 }

@@ -70,7 +70,7 @@ public class PuzzlerAgent : Agent
                     LevelManager.Singleton.NextLevel(transform.parent.GetComponent<Puzzlers>().NetworkObjectId);
                     break;
                 case GameManager.TrainingMode.PUZZLEPIECE:
-                    puzzlePiece.ResetDropPosition();
+                    puzzlePiece?.ResetDropPosition();
                     LevelManager.Singleton.episodeComplete = false;
                     LevelManager.Singleton.NextLevel(transform.parent.GetComponent<Puzzlers>().NetworkObjectId);
                     break;

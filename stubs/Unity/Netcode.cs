@@ -221,6 +221,9 @@ namespace Unity.Netcode
         public bool IsClient { get; private set; }
         public bool IsHost => IsServer && IsClient;
         public bool IsListening { get; private set; }
+        /// <summary>
+        /// A client connected to a server of another process; a host is not one.
+        /// </summary>
         public bool IsConnectedClient { get; private set; }
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; private set; }
@@ -243,7 +246,6 @@ namespace Unity.Netcode
         {
             if (!StartServer()) return false;
             IsClient = true;
-            IsConnectedClient = true;
             LocalClientId = ServerClientId;
             Approve(ServerClientId, NetworkConfig.ConnectionData);
             return true;

@@ -58,6 +58,10 @@ public class PlayTests
         Assert.InRange(piece.transform.localPosition.x, 12.45f, 12.5f);
         Assert.InRange(piece.transform.localPosition.y, 13.55f, 13.6f);
 
+        Play.Input("move -10 0");
+        PlayerLoop.Frame();
+        Assert.True(piece.transform.localPosition.x < 12.4f);
+
         piece.transform.localPosition = target + new Vector3(0.04f, 0, 0);
         Play.Input("press");
         Assert.True(piece.inPosition.Value);
@@ -119,6 +123,25 @@ public class PlayTests
         Assert.NotEqual(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Peek"));
         Play.Input("unpeek");
         Assert.Equal(0, World.Controller.mainCamera.cullingMask & 1 << LayerMask.NameToLayer("Puzzle Peek"));
+    }
+}
+
+public class MenuReturnTests
+{
+    [Fact]
+    public void ExitAndPlayAgainGoBackToTheMenu()
+    {
+        World.Play(GameManager.Mode.NORMAL);
+        Play.Input("pause");
+        Play.Input("exit");
+        World.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu" && Play.Canvas() == "MAIN");
+        Assert.Equal(1, Time.timeScale);
+        Assert.Empty(Object.FindObjectsOfType<Puzzle>());
+
+        SetupUI.Singleton.InitializeGameMode(GameManager.Mode.NORMAL);
+        World.Until(() => World.Controller.puzzlePiece != null);
+        Play.Input("again");
+        World.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu");
     }
 }
 

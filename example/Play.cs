@@ -121,8 +121,9 @@ public static class Play
     {
         NetworkManager network = NetworkManager.Singleton;
         string role = network == null || !network.IsListening ? "offline" : network.IsHost ? "host" : network.IsServer ? "server" : "client";
-        if (role != "offline") role += " 127.0.0.1:" + network.GetComponent<Unity.Netcode.Transports.UTP.UnityTransport>().ConnectionData.Port;
-        string status = $"[{SceneManager.GetActiveScene().name}] {role} | canvas {Canvas()}";
+        string status = $"[{SceneManager.GetActiveScene().name}] {role}";
+        if (role != "offline") status += " 127.0.0.1:" + network.GetComponent<Unity.Netcode.Transports.UTP.UnityTransport>().ConnectionData.Port;
+        status += $" | canvas {Canvas()}";
         if (role == "server" && MatchManager.Singleton != null)
         {
             status += $" | clients {network.ConnectedClientsIds.Count} matches {MatchManager.Singleton.matches.Count}";

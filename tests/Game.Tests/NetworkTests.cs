@@ -26,8 +26,9 @@ public class NetworkTests
         Assert.Equal("Server", SceneManager.GetActiveScene().name);
         Assert.True(server.WaitFor("clients 1 matches 1"));
 
+        int printed = server.Printed;
         NetworkManager.Singleton.Shutdown();
-        Assert.True(server.WaitFor("clients 0 matches 0"));
+        Assert.True(server.WaitFor("clients 0 matches 0", 20, printed));
     }
 
     [Fact]

@@ -25,11 +25,16 @@ sealed class Run : IDisposable
 
     public bool HasExited => process.HasExited;
 
-    public bool WaitFor(string text, int seconds = 20)
+    public int Printed { get { lock (lines) return lines.Count; } }
+
+    /// <summary>
+    /// Whether a line printed (after the first lines skipped) holds the text, waiting for it up to the seconds.
+    /// </summary>
+    public bool WaitFor(string text, int seconds = 20, int skip = 0)
     {
         for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(50))
         {
-            lock (lines) if (lines.Any(l => l.Contains(text))) return true;
+            lock (lines) if (lines.Skip(skip).Any(l => l.Contains(text))) return true;
         }
         return false;
     }

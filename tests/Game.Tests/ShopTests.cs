@@ -45,18 +45,7 @@ public class ShopTests
         Play.Input("piece 0");
         Assert.Equal("Buy (2)", Label);
 
-        TextWriter console = Console.Out;
-        StringWriter output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            Play.Input("buy");
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        string encreq = Uri.UnescapeDataString(output.ToString().Split("&encreq=")[1].Trim());
+        string encreq = Uri.UnescapeDataString(World.Printed(() => Play.Input("buy")).Split("&encreq=")[1].Trim());
         string request = SecurityManager.Singleton.AESDecryption(encreq);
         Assert.Contains("address='" + Chain.player + "'", request);
         Assert.Contains("tokens=[10003,10004]", request);
@@ -74,19 +63,11 @@ public class ShopTests
         Play.Input("piece 3");
         Assert.Equal("Cart (0)", Label);
 
-        TextWriter console = Console.Out;
-        StringWriter output = new StringWriter();
-        Console.SetOut(output);
-        try
+        Assert.DoesNotContain("OpenURL", World.Printed(() =>
         {
             Play.Input("buy");
             PlayerLoop.Run(0.5f);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        Assert.DoesNotContain("OpenURL", output.ToString());
+        }));
     }
 
     [Fact]

@@ -56,22 +56,8 @@ public class TokenTests
         return task.Result;
     }
 
-    static string OpenedUrl(Action open)
-    {
-        TextWriter console = Console.Out;
-        StringWriter output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            open();
-            World.Until(() => output.ToString().Contains("OpenURL"));
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-        return Uri.UnescapeDataString(output.ToString().Split("OpenURL ")[1].Trim().Replace('+', ' '));
-    }
+    static string OpenedUrl(Action open) =>
+        Uri.UnescapeDataString(World.Printed(open, "OpenURL").Split("OpenURL ")[1].Trim().Replace('+', ' '));
 
     static string Decrypted(string url) => SecurityManager.Singleton.AESDecryption(url.Split("&encreq=")[1]);
 

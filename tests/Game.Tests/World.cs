@@ -27,6 +27,26 @@ static class World
 
     public static void Until(Func<bool> condition, float timeout = 20) => Assert.True(PlayerLoop.RunUntil(condition, timeout));
 
+    /// <summary>
+    /// What the game prints while the action runs, and the frames after it until the output holds what is awaited.
+    /// </summary>
+    public static string Printed(Action action, string awaited = null)
+    {
+        System.IO.TextWriter console = Console.Out;
+        System.IO.StringWriter output = new System.IO.StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            action();
+            if (awaited != null) Until(() => output.ToString().Contains(awaited));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
     public static Puzzlers Player => NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject()?.GetComponent<Puzzlers>();
 
     public static PuzzlerController Controller => Player?.playerObject.GetComponent<PuzzlerController>();

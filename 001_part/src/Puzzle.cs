@@ -304,7 +304,7 @@ public class Puzzle : NetworkBehaviour
             // set the local scale of the Puzzle using puzzScriptable.puzzle.puzzleScale
             transform.localScale = puzzleScriptable.puzzle.puzzleScale;
 
-            // get all pooled objects that are of type PuzzlePiece and belong to the player that owns this puzzle
+            // get the puzzlers to make puzzle pieces for: the one that owns this puzzle, or every agent when training
             List<PooledObject> pooledObjects = new List<PooledObject>();
 
             if (SetupUI.Singleton.trainingMode == GameManager.TrainingMode.NOOB)

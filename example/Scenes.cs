@@ -53,6 +53,7 @@ public static class Scenes
         SetupUI setupUI = setup.AddComponent<SetupUI>();
         setupUI.trainingMode = GameManager.TrainingMode.DISABLED;
         setupUI.enigmaTimeout = 30;
+        setupUI.blockchain = "http://127.0.0.1:8545";
         settings(setupUI);
         setup.AddComponent<SceneDetection>();
         setup.AddComponent<Enigma>();

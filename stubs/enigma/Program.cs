@@ -15,6 +15,19 @@ Console.WriteLine($"enigma ready on http://127.0.0.1:{port}/");
 while (true)
 {
     HttpListenerContext context = listener.GetContext();
+    try
+    {
+        Answer(context);
+    }
+    catch (Exception e)
+    {
+        Console.WriteLine($"{context.Request.Url}: {e.Message}");
+    }
+}
+
+// The configuration, an image, or 404. A request that fails (its client gone) is only written out.
+void Answer(HttpListenerContext context)
+{
     HttpListenerRequest request = context.Request;
     string path = request.Url!.AbsolutePath.TrimStart('/');
     byte[] body;

@@ -17,7 +17,6 @@ public class LobbyManager : MonoBehaviour
     /// The client that entered the lobby last.
     /// </summary>
     public ulong serverClientId;
-    public List<System.Diagnostics.Process> servers = new List<System.Diagnostics.Process>();
 
     private readonly Dictionary<ulong, GameManager.Mode> requests = new Dictionary<ulong, GameManager.Mode>();
     private readonly List<PlayerQueue> queues = new List<PlayerQueue>();
@@ -68,7 +67,7 @@ public class LobbyManager : MonoBehaviour
         }
 
         Debug.Log($"Starting a {mode} server on port {nextServerPort} for {queue.clientIds.Count} players");
-        servers.Add(ServerLauncher.Start(SetupUI.Singleton.serverExePath, nextServerPort++, queue.playersPerMatch, mode, SetupUI.Singleton.serverAccessKey));
+        ServerLauncher.Start(SetupUI.Singleton.serverExePath, nextServerPort++, queue.playersPerMatch, mode, SetupUI.Singleton.serverAccessKey);
         queue.clientIds.Clear();
     }
 }

@@ -54,7 +54,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => properties[property] = value;
         public float GetFloat(string property) => properties.TryGetValue(property, out object v) && v is float f ? f : 0;
         public void SetColor(string property, Color value) => properties[property] = value;
-        public Color GetColor(string property) => properties.TryGetValue(property, out object v) && v is Color c ? c : Color.clear;
     }
 
     public class Renderer : Component
@@ -235,10 +234,9 @@ namespace UnityEngine
         public float volume = 1;
         public bool loop;
         public bool mute;
-        public bool isPlaying { get; private set; }
         public List<AudioClip> oneShots = new List<AudioClip>();
 
-        public void Play() => isPlaying = clip != null;
+        public void Play() { }
 
         public void PlayOneShot(AudioClip clip, float volumeScale) => oneShots.Add(clip);
     }
@@ -248,7 +246,6 @@ namespace UnityEngine
         readonly Dictionary<string, bool> bools = new Dictionary<string, bool>();
 
         public void SetBool(string name, bool value) => bools[name] = value;
-        public bool GetBool(string name) => bools.TryGetValue(name, out bool v) && v;
     }
 }
 

@@ -14,14 +14,12 @@ namespace UnityEngine.InputSystem
         {
             internal object value;
 
-            public InputAction action { get; internal set; }
             public InputActionPhase phase { get; internal set; }
             public Type valueType => value?.GetType();
             public TValue ReadValue<TValue>() where TValue : struct => value is TValue v ? v : default;
         }
 
         public string name { get; }
-        public bool enabled { get; private set; }
 
         public event Action<CallbackContext> started;
         public event Action<CallbackContext> performed;
@@ -31,31 +29,27 @@ namespace UnityEngine.InputSystem
 
         public void Enable()
         {
-            enabled = true;
             if (!InputSystem.actions.Contains(this)) InputSystem.actions.Add(this);
         }
 
         public void Disable()
         {
-            enabled = false;
             InputSystem.actions.Remove(this);
         }
 
         internal void Trigger(InputActionPhase phase, object value)
         {
-            CallbackContext context = new CallbackContext { action = this, phase = phase, value = value };
+            CallbackContext context = new CallbackContext { phase = phase, value = value };
             (phase == InputActionPhase.Started ? started : phase == InputActionPhase.Performed ? performed : canceled)?.Invoke(context);
         }
     }
 
     public class InputActionMap
     {
-        public string name { get; }
         public InputAction[] actions { get; }
 
         public InputActionMap(string name, params string[] actionNames)
         {
-            this.name = name;
             actions = actionNames.Select(n => new InputAction(n)).ToArray();
         }
 

@@ -53,9 +53,7 @@ namespace Unity.MLAgents
         float reward;
 
         public int CompletedEpisodes { get; private set; }
-        public int StepCount { get; private set; }
         public float CumulativeReward { get; private set; }
-        public int continuousActions = 2;
 
         public virtual void OnEpisodeBegin() { }
         public virtual void CollectObservations(VectorSensor sensor) { }
@@ -68,12 +66,6 @@ namespace Unity.MLAgents
         {
             CumulativeReward += value - reward;
             reward = value;
-        }
-
-        public void AddReward(float increment)
-        {
-            reward += increment;
-            CumulativeReward += increment;
         }
 
         public void EndEpisode()
@@ -95,16 +87,14 @@ namespace Unity.MLAgents
             if (episodeNeeded)
             {
                 episodeNeeded = false;
-                StepCount = 0;
                 CumulativeReward = 0;
                 OnEpisodeBegin();
             }
             reward = 0;
             CollectObservations(new VectorSensor());
-            ActionBuffers actions = new ActionBuffers(new float[continuousActions]);
+            ActionBuffers actions = new ActionBuffers(new float[2]);
             Heuristic(in actions);
             OnActionReceived(actions);
-            StepCount++;
         }
     }
 }

@@ -139,7 +139,6 @@ namespace Unity.Netcode
 
         public bool IsNetworkVisibleTo(ulong clientId) => IsSpawned && !hiddenFrom.Contains(clientId);
         public void NetworkHide(ulong clientId) => hiddenFrom.Add(clientId);
-        public void NetworkShow(ulong clientId) => hiddenFrom.Remove(clientId);
 
         void OnDestroy()
         {
@@ -164,9 +163,9 @@ namespace Unity.Netcode
         public NetworkObject GetLocalPlayerObject() => GetPlayerNetworkObject(NetworkManager.Singleton.LocalClientId);
     }
 
-    public enum SceneEventType { Load, LoadComplete, LoadEventCompleted }
+    public enum SceneEventType { LoadComplete }
 
-    public enum SceneEventProgressStatus { Started, SceneNotLoaded }
+    public enum SceneEventProgressStatus { Started }
 
     public class SceneEvent
     {

@@ -38,7 +38,6 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; }
         public Result result { get; private set; }
         public string error { get; private set; }
-        public long responseCode { get; private set; }
 
         public UnityWebRequest(string url, DownloadHandler downloadHandler)
         {
@@ -61,10 +60,9 @@ namespace UnityEngine.Networking
             try
             {
                 HttpResponseMessage response = await client.GetAsync(url).ConfigureAwait(false);
-                responseCode = (long)response.StatusCode;
                 downloadHandler.data = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
                 result = response.IsSuccessStatusCode ? Result.Success : Result.ProtocolError;
-                error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {responseCode} {response.ReasonPhrase}";
+                error = response.IsSuccessStatusCode ? null : $"HTTP/1.1 {(int)response.StatusCode} {response.ReasonPhrase}";
             }
             catch (Exception e)
             {

@@ -201,8 +201,6 @@ namespace UnityEngine
             }
         }
 
-        public void SetParent(Transform p) { parent = p; }
-
         internal void SetParentQuietly(Transform p)
         {
             _parent = p;
@@ -237,8 +235,6 @@ namespace UnityEngine
         }
 
         public Transform GetChild(int index) => children[index];
-
-        public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
@@ -290,8 +286,6 @@ namespace UnityEngine
         {
             foreach (Coroutine c in coroutines.Where(c => c.routine == routine).ToList()) c.Stop();
         }
-
-        public void StopCoroutine(Coroutine coroutine) => coroutine?.Stop();
 
         public void StopAllCoroutines()
         {

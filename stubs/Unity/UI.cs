@@ -26,7 +26,6 @@ namespace UnityEngine.Events
             persistentCalls.Add(new PersistentCall { target = target, methodName = methodName });
 
         public void AddListener(Action call) => listeners.Add(call);
-        public void RemoveListener(Action call) => listeners.Remove(call);
 
         public void Invoke()
         {
@@ -112,8 +111,6 @@ namespace UnityEngine.SceneManagement
         static readonly Dictionary<string, Action> scenes = new Dictionary<string, Action>();
         static string active = "";
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-
         public static void Register(string sceneName, Action build) => scenes[sceneName] = build;
 
         public static Scene GetActiveScene() => new Scene { name = active };
@@ -134,7 +131,6 @@ namespace UnityEngine.SceneManagement
             }
             active = sceneName;
             if (scenes.TryGetValue(sceneName, out Action build)) build();
-            sceneLoaded?.Invoke(GetActiveScene(), mode);
         }
 
         /// <summary>
@@ -147,7 +143,6 @@ namespace UnityEngine.SceneManagement
         internal static void Reset()
         {
             active = "";
-            sceneLoaded = null;
         }
     }
 }

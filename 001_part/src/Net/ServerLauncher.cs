@@ -8,9 +8,9 @@ namespace Net.Helpers
     /// </summary>
     public static class ServerLauncher
     {
-        public static Process Start(string serverExePath, ushort port, int players, GameManager.Mode mode, string access)
+        public static void Start(string serverExePath, ushort port, int players, GameManager.Mode mode, string access)
         {
-            return Process.Start(new ProcessStartInfo(serverExePath, $"-port {port} -players {players} -mode {mode} -access {access}")
+            Process.Start(new ProcessStartInfo(serverExePath, $"-port {port} -players {players} -mode {mode} -access {access}")
             {
                 UseShellExecute = false
             });

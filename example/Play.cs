@@ -127,6 +127,7 @@ public static class Play
         if (role == "server" && MatchManager.Singleton != null)
         {
             status += $" | clients {network.ConnectedClientsIds.Count} matches {MatchManager.Singleton.matches.Count}";
+            if (LevelManager.Singleton.audioManager.GetComponent<AudioSource>().mute) status += " | muted";
         }
         if (PuzzleBox.Singleton != null && PuzzleBox.Singleton.isActiveAndEnabled)
         {

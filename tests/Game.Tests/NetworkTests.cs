@@ -19,7 +19,7 @@ public class NetworkTests
         string keys = Keys();
         using Run server = new Run(keys, "Server", "-port", "7801", "-players", "2", "-mode", "NORMAL", "-access", "server-key",
             "--keyPath", keys + "/", "--clientAccessKey", "client-key", "--enigmaUrl", World.enigmaUrl);
-        Assert.True(server.WaitFor("[Server] server"));
+        Assert.True(server.WaitFor("clients 0 matches 0 | muted"));
 
         World.Start("Client", "--clientAccessKey", "client-key", "--address", Chain.player, "--lobbyPort", "7801");
         World.Until(() => World.Player != null && Play.Canvas() == "GAME");

@@ -154,6 +154,7 @@ public class AudioTests
         World.Until(() => Play.Canvas() == "MAIN");
         AudioSource source = LevelManager.Singleton.audioManager.GetComponent<AudioSource>();
         Assert.Equal("menu", source.clip.name);
+        Assert.False(source.mute);
         World.Until(() => source.volume >= 0.75f);
 
         World.Play(GameManager.Mode.JIGSAW);

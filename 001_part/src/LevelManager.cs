@@ -42,6 +42,13 @@ public class LevelManager : NetworkBehaviour
     private void Awake()
     {
         SharedInstance = this;
+
+        // the player outlives the scene: a new game plays at once, though the last one was left paused
+        if (SceneManager.GetActiveScene().name == "Host" && GameManager.gameState == GameManager.GameStates.Paused)
+        {
+            canvasActions.ClosePauseMenu();
+            GameManager.gameState = GameManager.GameStates.Playing;
+        }
     }
 
     private void Start()
@@ -90,12 +97,11 @@ public class LevelManager : NetworkBehaviour
         foreach (PooledObject pooledObject in pooledObjects.FindAll(x => x.type == PoolObjectTypes.Puzzle && x.networkObject.IsSpawned))
         {
             Puzzle puzzle = pooledObject.networkObject.GetComponent<Puzzle>();
-            if (!puzzle.allPiecesInPosition.Value || puzzle.puzzleCompleted)
+            if (!puzzle.allPiecesInPosition.Value)
             {
                 continue;
             }
 
-            puzzle.puzzleCompleted = true;
             if (GameManager.trainingMode != GameManager.TrainingMode.DISABLED)
             {
                 episodeComplete = true;

@@ -753,7 +753,7 @@ public partial class PuzzlePiece : NetworkBehaviour
     {
         if (IsServer)
         {
-            PooledObject po = LevelManager.Singleton.pooledObjects.Find(x => x.type == PoolObjectTypes.Player && x.ownerId == ownerId.Value);
+            PooledObject po = LevelManager.Singleton.pooledObjects.Find(x => (x.type == PoolObjectTypes.Player || x.type == PoolObjectTypes.Agent) && x.ownerId == ownerId.Value);
             gameObject.transform.parent = po.networkObject.transform;
         }
         else

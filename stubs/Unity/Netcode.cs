@@ -143,6 +143,7 @@ namespace Unity.Netcode
         void OnDestroy()
         {
             if (IsSpawned && NetworkManager != null) NetworkManager.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            IsSpawned = false;
         }
     }
 
@@ -292,10 +293,13 @@ namespace Unity.Netcode
             Transport?.DisconnectRemoteClient(clientId);
         }
 
+        /// <summary>
+        /// Spawns the scenes' network objects; one spawned at run time and despawned since is not one of them.
+        /// </summary>
         internal void SpawnSceneObjects()
         {
             foreach (NetworkObject o in PlayerLoop.objects.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<NetworkObject>())
-                .Where(o => !o.IsSpawned && o).ToList())
+                .Where(o => !o.IsSpawned && o && (o.IsSceneObject || o.NetworkObjectId == 0)).ToList())
             {
                 o.IsSceneObject = true;
                 o.SpawnInternal(ServerClientId, false);

@@ -8,11 +8,11 @@ public class PlayTests
     [Fact]
     public void SinglePlayerPuzzleIsPlayedThrough()
     {
-        PuzzlePiece piece = World.Play(GameManager.Mode.NORMAL);
+        PuzzlePiece piece = World.Play(GameManager.Mode.JIGSAW);
         Puzzle puzzle = World.Puzzle;
         Assert.Equal("puzzle.001", puzzle.puzzlePrefabId.Value.ToString());
         Assert.Contains("/images/puzzles/puzzle.001.png", puzzle.puzzleConfiguration.sceneInformation[0].puzzles[0].textureURL);
-        Assert.Equal(3, puzzle.puzzle.Count(x => !x.inPosition.Value));
+        Assert.Equal(6, puzzle.puzzle.Count(x => !x.inPosition.Value));
 
         World.DragToTarget(piece);
         Play.Input("press");
@@ -129,7 +129,7 @@ public class PlayTests
 public class MenuReturnTests
 {
     [Fact]
-    public void ExitAndPlayAgainGoBackToTheMenu()
+    public void AfterExitOrPlayAgainFromThePauseMenuANewGamePlaysAtOnce()
     {
         World.Play(GameManager.Mode.NORMAL);
         Play.Input("pause");
@@ -140,8 +140,19 @@ public class MenuReturnTests
 
         SetupUI.Singleton.InitializeGameMode(GameManager.Mode.NORMAL);
         World.Until(() => World.Controller.puzzlePiece != null);
+        Assert.Equal("GAME", Play.Canvas());
+        PuzzlePiece piece = World.Controller.puzzlePiece;
+        Vector3 at = piece.transform.localPosition;
+        Play.Input("drag 100 0");
+        PlayerLoop.Frame();
+        Assert.NotEqual(at, piece.transform.localPosition);
+
+        Play.Input("pause");
         Play.Input("again");
         World.Until(() => UnityEngine.SceneManagement.SceneManager.GetActiveScene().name == "Menu");
+        SetupUI.Singleton.InitializeGameMode(GameManager.Mode.NORMAL);
+        World.Until(() => World.Controller.puzzlePiece != null);
+        Assert.Equal("GAME", Play.Canvas());
     }
 }
 

@@ -260,7 +260,8 @@ public class LevelManager : NetworkBehaviour
     }
 
     /// <summary>
-    /// The owner's next puzzle: the one after its current puzzle in the configuration, round again after the last.
+    /// The owner's next puzzle: the one after its current puzzle in the configuration, round again after the last
+    /// (in piece training the current one again).
     /// An owner without a puzzle gets its match made, or its match's configuration loaded again.
     /// </summary>
     public void NextLevel(ulong ownerId)
@@ -287,7 +288,9 @@ public class LevelManager : NetworkBehaviour
         PuzzleConfiguration configuration = puzzle.puzzleConfiguration;
         string compressed = puzzle.configuration.Value.ToString();
         int sceneIndex = puzzle.currentSceneIndex.Value;
-        int puzzleIndex = puzzle.currentPuzzleIndex.Value + 1;
+        // piece training plays again the puzzle that holds the training piece
+        bool pieceTraining = GameManager.trainingMode == GameManager.TrainingMode.PUZZLEPIECE;
+        int puzzleIndex = puzzle.currentPuzzleIndex.Value + (pieceTraining ? 0 : 1);
         int counter = puzzle.counter.Value;
         string matchId = current.matchId;
 
@@ -300,6 +303,16 @@ public class LevelManager : NetworkBehaviour
         PooledObject owner = pooledObjects.Find(x => x.ownerId == ownerId && (x.type == PoolObjectTypes.Player || x.type == PoolObjectTypes.Agent));
         current.networkObject.Despawn(true);
         RemovePooledObject(current);
+        if (pieceTraining)
+        {
+            // the episode begins with the training piece held anew, from the drop position, once the new puzzle's
+            // selector runs
+            PuzzlePieceSelectors selectors = owner.networkObject.GetComponent<PuzzlePieceSelectors>();
+            selectors.StopAllCoroutines();
+            selectors.puzzlePiece = null;
+            selectors.puzzlePiecePosition = Vector3.zero;
+            owner.networkObject.GetComponent<Puzzlers>().playerObject.GetComponent<PuzzlerController>().puzzlePiece = null;
+        }
         SpawnPuzzle(compressed, configuration, matchId, owner, sceneIndex, puzzleIndex, counter);
     }
 

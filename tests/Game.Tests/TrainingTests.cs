@@ -9,6 +9,17 @@ using Xunit;
 
 public class TrainingTests
 {
+    /// <summary>
+    /// One frame's drag of the agent's held piece toward its target, as a player's input reaches the heuristic.
+    /// </summary>
+    static bool DraggedIn(PuzzlePiece held)
+    {
+        if (held.inPosition.Value) return true;
+        Vector3 d = held.startingPosition.Value - held.transform.localPosition;
+        InputSystem.Perform("drag", (Vector2)new Vector3(d.x, d.y, 0).normalized);
+        return false;
+    }
+
     [Fact]
     public void AnAgentsEpisodeMovesAndSnapsAPieceByDragInputAndIsRewarded()
     {
@@ -22,15 +33,12 @@ public class TrainingTests
         Vector3 start = piece.transform.localPosition;
 
         float reward = 0;
-        bool DraggedIn(PuzzlePiece held)
+        World.Until(() =>
         {
-            if (held.inPosition.Value) return true;
-            Vector3 d = held.startingPosition.Value - held.transform.localPosition;
-            InputSystem.Perform("drag", (Vector2)new Vector3(d.x, d.y, 0).normalized);
+            if (piece.inPosition.Value) return true;
             reward = puzzlerAgent.GetCumulativeReward();
-            return false;
-        }
-        World.Until(() => DraggedIn(piece));
+            return DraggedIn(piece);
+        });
         Assert.NotEqual(start, piece.transform.localPosition);
         Assert.Equal(0.5f, puzzlerAgent.GetCumulativeReward() - reward, 3);
 
@@ -44,6 +52,27 @@ public class TrainingTests
         int episodes = puzzlerAgent.CompletedEpisodes;
         World.Until(() => puzzlerAgent.CompletedEpisodes > episodes);
         World.Until(() => LevelManager.Singleton.GetPuzzle(controller.matchId, agent.NetworkObjectId) is Puzzle next && next != puzzle);
+    }
+
+    [Fact]
+    public void EachPieceTrainingEpisodeBeginsWithTheTrainingPieceHeldOutOfPosition()
+    {
+        World.Start("Trainee", "--trainingMode", "PUZZLEPIECE", "--trainingPuzzlePiece", "PUZZLE__001___PIECE__002", "--enigmaUrl", World.enigmaUrl);
+        Puzzlers agent = Object.FindObjectsOfType<Puzzlers>().Single(x => x.isAgent);
+        PuzzlerController controller = agent.agentPrefab.GetComponent<PuzzlerController>();
+        PuzzlerAgent puzzlerAgent = agent.agentPrefab.GetComponent<PuzzlerAgent>();
+        World.Until(() => controller.puzzlePiece != null);
+        PuzzlePiece piece = controller.puzzlePiece;
+        Assert.Equal("piece.002", piece.name);
+        int episodes = puzzlerAgent.CompletedEpisodes;
+
+        World.Until(() => DraggedIn(piece));
+        World.Until(() => controller.puzzlePiece != null && controller.puzzlePiece != piece);
+        PlayerLoop.Run(1);
+        Assert.Equal(episodes + 1, puzzlerAgent.CompletedEpisodes);
+        Assert.Equal("piece.002", controller.puzzlePiece.name);
+        Assert.False(controller.puzzlePiece.inPosition.Value);
+        Assert.Equal("puzzle.001", LevelManager.Singleton.GetPuzzle(controller.matchId, agent.NetworkObjectId).puzzlePrefabId.Value.ToString());
     }
 }
 

@@ -1,11 +1,15 @@
+using System.Collections;
 using System.Collections.Generic;
+using System.Net.Sockets;
 using Net.Helpers;
 using Net.Shared;
 using PuzzleEQ;
+using Unity.Netcode;
 using UnityEngine;
 
 /// <summary>
-/// The lobby: clients queue by the mode they asked for, and a full queue gets a game server of its own.
+/// The lobby: clients queue by the mode they asked for, and a full queue gets a game server of its own, where its
+/// players are handed on.
 /// </summary>
 public class LobbyManager : MonoBehaviour
 {
@@ -25,6 +29,16 @@ public class LobbyManager : MonoBehaviour
     private void Awake()
     {
         SharedInstance = this;
+    }
+
+    private void Start()
+    {
+        NetworkManager.Singleton.OnClientDisconnectCallback += LeaveQueue;
+    }
+
+    private void OnDestroy()
+    {
+        NetworkManager.Singleton.OnClientDisconnectCallback -= LeaveQueue;
     }
 
     /// <summary>
@@ -67,7 +81,46 @@ public class LobbyManager : MonoBehaviour
         }
 
         Debug.Log($"Starting a {mode} server on port {nextServerPort} for {queue.clientIds.Count} players");
-        ServerLauncher.Start(SetupUI.Singleton.serverExePath, nextServerPort++, queue.playersPerMatch, mode, SetupUI.Singleton.serverAccessKey);
+        ServerLauncher.Start(SetupUI.Singleton.serverExePath, nextServerPort, queue.playersPerMatch, mode, SetupUI.Singleton.serverAccessKey);
+        StartCoroutine(HandOn(new List<ulong>(queue.clientIds), nextServerPort++));
         queue.clientIds.Clear();
+    }
+
+    /// <summary>
+    /// A client that leaves the lobby leaves its queue.
+    /// </summary>
+    private void LeaveQueue(ulong clientId)
+    {
+        requests.Remove(clientId);
+        queues.ForEach(x => x.clientIds.Remove(clientId));
+    }
+
+    /// <summary>
+    /// Once the game server listens, the lobby drops its players with the server's port as the reason; they connect there.
+    /// </summary>
+    private IEnumerator HandOn(List<ulong> clientIds, ushort port)
+    {
+        while (!Listening(port))
+        {
+            yield return new WaitForSeconds(0.5f);
+        }
+
+        foreach (ulong clientId in clientIds)
+        {
+            NetworkManager.Singleton.DisconnectClient(clientId, port.ToString());
+        }
+    }
+
+    private static bool Listening(ushort port)
+    {
+        try
+        {
+            new TcpClient("127.0.0.1", port).Dispose();
+            return true;
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
     }
 }

@@ -227,6 +227,10 @@ namespace Unity.Netcode
         public bool IsConnectedClient { get; private set; }
         public bool ShutdownInProgress { get; private set; }
         public ulong LocalClientId { get; private set; }
+        /// <summary>
+        /// The reason the server gave when it dropped this client, null when it gave none.
+        /// </summary>
+        public string DisconnectReason { get; private set; }
 
         public readonly List<ulong> ConnectedClientsIds = new List<ulong>();
         ulong nextClientId = 1;
@@ -288,9 +292,9 @@ namespace Unity.Netcode
             });
         }
 
-        public void DisconnectClient(ulong clientId)
+        public void DisconnectClient(ulong clientId, string reason = null)
         {
-            Transport?.DisconnectRemoteClient(clientId);
+            Transport?.DisconnectRemoteClient(clientId, reason);
         }
 
         /// <summary>
@@ -357,7 +361,7 @@ namespace Unity.Netcode
             });
         }
 
-        internal void Disconnected(ulong clientId)
+        internal void Disconnected(ulong clientId, string reason = null)
         {
             if (IsServer)
             {
@@ -366,6 +370,7 @@ namespace Unity.Netcode
                 OnClientDisconnectCallback?.Invoke(clientId);
                 return;
             }
+            DisconnectReason = reason;
             Shutdown();
             OnClientDisconnectCallback?.Invoke(clientId);
         }

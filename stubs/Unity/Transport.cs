@@ -1,5 +1,6 @@
 // Stand-in for Unity Transport: TCP on 127.0.0.1 carrying only a client's connection data, the server's approval
-// answer (approved or not, its active scene, whether a player object is made) and disconnects, one JSON per line.
+// answer (approved or not, its active scene, whether a player object is made) and disconnects with the server's reason,
+// one JSON per line.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -140,15 +141,15 @@ namespace Unity.Netcode.Transports.UTP
             server = client;
             Send(client, new Packet { type = "connect", data = Convert.ToBase64String(connectionData) });
             StreamReader reader = new StreamReader(client.GetStream());
-            string line = await Read(reader);
+            string line = await Read(reader), reason = null;
             if (line != null)
             {
                 Packet answer = JsonConvert.DeserializeObject<Packet>(line);
                 inbox.Enqueue(() => manager.Approved(answer.approved, answer.clientId, answer.scene, answer.player));
                 if (!answer.approved) return;
-                while (await Read(reader) != null) { }
+                while ((line = await Read(reader)) != null) reason = JsonConvert.DeserializeObject<Packet>(line).data;
             }
-            if (server == client) inbox.Enqueue(() => manager.Disconnected(manager.LocalClientId));
+            if (server == client) inbox.Enqueue(() => manager.Disconnected(manager.LocalClientId, reason));
         }
 
         static async Task<string> Read(StreamReader reader)
@@ -173,9 +174,11 @@ namespace Unity.Netcode.Transports.UTP
             catch (Exception) { }
         }
 
-        internal void DisconnectRemoteClient(ulong clientId)
+        internal void DisconnectRemoteClient(ulong clientId, string reason)
         {
-            if (clients.TryGetValue(clientId, out TcpClient client)) client.Close();
+            if (!clients.TryGetValue(clientId, out TcpClient client)) return;
+            Send(client, new Packet { type = "disconnect", data = reason });
+            client.Close();
         }
 
         internal void Close()

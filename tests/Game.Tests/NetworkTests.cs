@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Net.Sockets;
 using PuzzleEQ;
 using Unity.Netcode;
@@ -58,16 +60,29 @@ public class NetworkTests
     }
 
     [Fact]
-    public void TheLobbyStartsAGameServerForAFullQueue()
+    public void TheLobbyHandsAFullQueueOnToTheGameServerItStarts()
     {
         string keys = Keys();
+        string serverBuild = Path.Combine(keys, "server.sh");
+        File.WriteAllText(serverBuild, $"#!/bin/sh\nexec {Run.example} Server \"$@\" --clientAccessKey client-key --enigmaUrl {World.enigmaUrl}\n");
+        File.SetUnixFileMode(serverBuild, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         using Run lobby = new Run(keys, "Lobby", "-access", "lobby-key", "--lobbyPort", "7804", "--clientAccessKey", "client-key",
-            "--serverExePath", Run.example);
+            "--serverExePath", serverBuild);
         Assert.True(lobby.WaitFor("[Lobby] server"));
+        int printed;
+        using (Run leaver = new Run(keys, "Menu", "--lobbyPort", "7804", "--clientAccessKey", "client-key", "--hostPort", "7807"))
+        {
+            Assert.True(leaver.WaitFor("canvas MAIN"));
+            leaver.Input("BATTLE");
+            Assert.True(lobby.WaitFor("clients 1"));
+            printed = lobby.Printed;
+        }
+        Assert.True(lobby.WaitFor("clients 0", 20, printed));
+
         using Run other = new Run(keys, "Menu", "--lobbyPort", "7804", "--clientAccessKey", "client-key", "--hostPort", "7806");
         Assert.True(other.WaitFor("canvas MAIN"));
         other.Input("BATTLE");
-        Assert.True(lobby.WaitFor("clients 1"));
+        Assert.True(lobby.WaitFor("clients 1", 20, printed));
 
         World.Start("Menu", "--lobbyPort", "7804", "--clientAccessKey", "client-key");
         World.Until(() => Play.Canvas() == "MAIN");
@@ -76,8 +91,10 @@ public class NetworkTests
         Assert.Null(World.Player);
         try
         {
-            Assert.True(lobby.WaitFor("[Server] server"));
-            new TcpClient("127.0.0.1", 7805).Dispose();
+            World.Until(() => SceneManager.GetActiveScene().name == "Server" && Play.Canvas() == "GAME", 30);
+            Assert.Contains("client 127.0.0.1:7805 ", Play.Status());
+            Assert.True(other.WaitFor("[Server] client 127.0.0.1:7805 | canvas GAME"));
+            Assert.True(lobby.WaitFor("[Server] server 127.0.0.1:7805 | canvas  | clients 2 matches 1"));
         }
         finally
         {

@@ -6,7 +6,7 @@ cd "$(dirname "$0")"
 work=$(mktemp -d)
 trap 'kill $(jobs -p) 2>/dev/null || true; rm -rf "$work"' EXIT
 
-dotnet build PuzzLR.slnx
+dotnet build Game.slnx
 (cd stubs/chain && npm ci --no-audit --no-fund --loglevel=error)
 
 export ENIGMA_PORT=${ENIGMA_PORT:-8081} CHAIN_PORT=${CHAIN_PORT:-8545}
@@ -19,4 +19,4 @@ for i in $(seq 120); do
 done
 grep -q ready "$work/chain.log" || { cat "$work/chain.log" "$work/enigma.log"; exit 1; }
 
-dotnet test PuzzLR.slnx --no-build
+dotnet test Game.slnx --no-build

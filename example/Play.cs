@@ -11,12 +11,34 @@ using UnityEngine.SceneManagement;
 
 public static class Play
 {
-    static float Number(string[] words, int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
+    /// <summary>
+    /// A line the example can't carry out: a missing or bad number, or nothing there for it to act on.
+    /// </summary>
+    sealed class NotPlayable : Exception { }
+
+    static float Number(string[] words, int index) =>
+        words.Length > index && float.TryParse(words[index], NumberStyles.Float, CultureInfo.InvariantCulture, out float n) ? n : throw new NotPlayable();
 
     static Puzzlers LocalPuzzlers()
     {
         NetworkObject player = NetworkManager.Singleton == null ? null : NetworkManager.Singleton.SpawnManager.GetLocalPlayerObject();
         return player == null ? null : player.GetComponent<Puzzlers>();
+    }
+
+    static Puzzlers Local() => LocalPuzzlers() ?? throw new NotPlayable();
+
+    /// <summary>
+    /// The shop's panel, when it shows.
+    /// </summary>
+    static PuzzleBox Shop() => PuzzleBox.Singleton != null && PuzzleBox.Singleton.isActiveAndEnabled ? PuzzleBox.Singleton : throw new NotPlayable();
+
+    /// <summary>
+    /// The child of the shop's list that the line's number names.
+    /// </summary>
+    static Transform Child(Transform list, string[] words)
+    {
+        int index = (int)Number(words, 1);
+        return index >= 0 && index < list.childCount ? list.GetChild(index) : throw new NotPlayable();
     }
 
     /// <summary>
@@ -30,12 +52,24 @@ public static class Play
     /// <summary>
     /// move x y, drag x y, press, trigger, next, previous, scroll ±1, pause, continue, peek, unpeek, exit, again,
     /// a mode name as the menu's buttons call InitializeGameMode, shop, and the shop's clicks: box n, piece n, buy; with
-    /// XR, point x y moves the preferred hand there.
+    /// XR, point x y moves the preferred hand there. A line it can't carry out prints "? line" and the game goes on.
     /// </summary>
     public static void Input(string line)
     {
         string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length == 0) return;
+        try
+        {
+            Carry(words);
+        }
+        catch (NotPlayable)
+        {
+            Console.WriteLine("? " + line);
+        }
+    }
+
+    static void Carry(string[] words)
+    {
         switch (words[0])
         {
             case "move":
@@ -52,8 +86,8 @@ public static class Play
                 InputSystem.Perform(words[0]);
                 break;
             case "point":
-                PuzzlerController xr = Controller();
-                xr.puzzlerHand.trackedReference.position = new Vector3(Number(words, 1), Number(words, 2), xr.puzzlerHand.trackedReference.position.z);
+                PuzzlerHand hand = Controller()?.puzzlerHand ?? throw new NotPlayable();
+                hand.trackedReference.position = new Vector3(Number(words, 1), Number(words, 2), hand.trackedReference.position.z);
                 InputSystem.Perform("xr");
                 break;
             case "scroll":
@@ -69,36 +103,31 @@ public static class Play
                 InputSystem.Cancel("peek");
                 break;
             case "continue":
-                LocalPuzzlers().canvasActions.ContinueGame();
+                Local().canvasActions.ContinueGame();
                 break;
             case "exit":
-                LocalPuzzlers().canvasActions.ExitGame();
+                Local().canvasActions.ExitGame();
                 break;
             case "again":
-                LocalPuzzlers().canvasActions.PlayAgain();
+                Local().canvasActions.PlayAgain();
                 break;
             case "shop":
+                Local();
                 SetupUI.Singleton.StartShopper();
                 break;
             case "box":
-                PuzzleBox.Singleton.puzzleBoxTransform.GetChild((int)Number(words, 1)).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
+                Child(Shop().puzzleBoxTransform, words).GetComponent<UnityEngine.UI.Button>().onClick.Invoke();
                 break;
             case "piece":
-                UnityEngine.UI.Button piece = PuzzleBox.Singleton.puzzleBoxPiecesTransform.GetChild((int)Number(words, 1)).GetComponent<PuzzleBoxPiece>().button;
+                UnityEngine.UI.Button piece = Child(Shop().puzzleBoxPiecesTransform, words).GetComponent<PuzzleBoxPiece>().button;
                 if (piece.interactable) piece.onClick.Invoke();
                 break;
             case "buy":
-                PuzzleBox.Singleton.buyButton.onClick.Invoke();
+                Shop().buyButton.onClick.Invoke();
                 break;
             default:
-                if (Enum.TryParse(words[0], out GameManager.Mode mode))
-                {
-                    SetupUI.Singleton.InitializeGameMode(mode);
-                }
-                else
-                {
-                    Console.WriteLine("? " + line);
-                }
+                if (!Enum.TryParse(words[0], out GameManager.Mode mode)) throw new NotPlayable();
+                SetupUI.Singleton.InitializeGameMode(mode);
                 break;
         }
     }

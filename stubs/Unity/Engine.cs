@@ -55,7 +55,7 @@ namespace UnityEngine
             get
             {
                 string path = System.Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") ??
-                    Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "PuzzLR");
+                    Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "Game");
                 Directory.CreateDirectory(path);
                 return path;
             }

@@ -46,9 +46,13 @@ namespace Nethereum.JsonRpc.UnityClient
             this.defaultAccount = defaultAccount;
         }
 
+        /// <summary>
+        /// Calls the function and decodes its answer into a new TResponse; an empty answer (no contract code there)
+        /// leaves the output's defaults.
+        /// </summary>
         public IEnumerator Query(TFunctionMessage functionMessage, string contractAddress) =>
-            Wait(() => new Web3.Web3(url).Eth.GetContractQueryHandler<TFunctionMessage>()
-                .QueryDeserializingToObjectAsync<TResponse>(functionMessage, contractAddress));
+            Wait(async () => new TResponse().DecodeOutput(await new Web3.Web3(url).Eth.GetContractQueryHandler<TFunctionMessage>()
+                .QueryRawAsync(contractAddress, functionMessage)));
     }
 
     public class TransactionSignedUnityRequest : UnityRequest<string>

@@ -61,17 +61,17 @@ async function main() {
     return receipt;
   }
 
-  const pzlr = (await send({ data: "0x" + contracts.PZLR.evm.bytecode.object })).contractAddress;
-  const puzzlr = (await send({ data: "0x" + contracts.PUZZLR.evm.bytecode.object })).contractAddress;
+  const PZLR = (await send({ data: "0x" + contracts.PZLR.evm.bytecode.object })).contractAddress;
+  const PUZZLR = (await send({ data: "0x" + contracts.PUZZLR.evm.bytecode.object })).contractAddress;
 
   // 5 ether held by PZLR
-  await send({ to: pzlr, value: "0x" + (5n * 10n ** 18n).toString(16) });
+  await send({ to: PZLR, value: "0x" + (5n * 10n ** 18n).toString(16) });
 
   // PUZZLR ids 10000..10002, one each, to the player
   const selector = contracts.PUZZLR.evm.methodIdentifiers["mintBatch(address,uint256[],uint256[])"];
-  await send({ to: puzzlr, data: mintBatchData(selector, player, [10000, 10001, 10002], [1, 1, 1]) });
+  await send({ to: PUZZLR, data: mintBatchData(selector, player, [10000, 10001, 10002], [1, 1, 1]) });
 
-  fs.writeFileSync(out, JSON.stringify({ PZLR: pzlr, PUZZLR: puzzlr }) + "\n");
+  fs.writeFileSync(out, JSON.stringify({ PZLR, PUZZLR }) + "\n");
   console.log("chain ready " + out);
 }
 

@@ -53,7 +53,7 @@ public class EnigmaPuzzleResponse
 	{
 		double elapsed = DateTime.Now.Subtract(DateTime.Parse(timestamp)).TotalSeconds;
 
-		if (elapsed < 30)
+		if (elapsed >= 0 && elapsed < 30)
 			return true;
 		
 		return false;

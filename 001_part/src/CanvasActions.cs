@@ -129,7 +129,7 @@ public class CanvasActions : NetworkBehaviour
     /// <summary>
     /// Updates the loading bar progress
     /// </summary>
-    public void UpdateLoadingBar(int progress)
+    public void UpdateLoadingBar(float progress)
     {
         loadingBar.value = Mathf.Clamp01(progress / .9f);
     }
@@ -204,7 +204,7 @@ public class CanvasActions : NetworkBehaviour
             }
             else
             {
-                LevelManager.Singleton.ExitGame(LevelManager.Singleton.pooledObjects.Find(x => x.ownerId == NetworkObjectId).matchId);
+                LevelManager.Singleton.ExitGame(LevelManager.Singleton.pooledObjects.Find(x => x.ownerId == NetworkObjectId)?.matchId);
             }
         }
         catch (System.Exception) { }
@@ -315,12 +315,12 @@ public class CanvasActions : NetworkBehaviour
     }
 
     /// <summary>
-    /// Disconnects the given client on the server
+    /// Disconnects the calling client on the server
     /// </summary>
     [ServerRpc(RequireOwnership = false)]
-    private void ExitGameServerRpc(ulong clientId)
+    private void ExitGameServerRpc(ServerRpcParams serverRpcParams = default)
     {
-        LevelManager.Singleton.DisconnectClient(clientId);
+        LevelManager.Singleton.DisconnectClient(serverRpcParams.Receive.SenderClientId);
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ public class PUZZLRContract : MonoBehaviour
 	public void PurchasePUZZLR(string address, List<BigInteger> assets)
 	{
 		string arrayString = string.Join(",", assets);
-		string message = Uri.EscapeDataString($"Purchase PUZZLR {arrayString}");
+		string message = $"Purchase PUZZLR {arrayString}";
 		string tokenData = "{action='block.purchase', address='" + address + "', timestamp = '" + DateTime.Now.ToString() + "', type='PUZZLR', tokens=[" + arrayString + "]}";
 		// Ping Enigma
 		Application.OpenURL(SetupUI.Singleton.enigmaUrl + "index.cfm?event=block&message=" + UnityWebRequest.EscapeURL(message) + "&encreq=" + UnityWebRequest.EscapeURL(SecurityManager.Singleton.AESEncryption(tokenData)));
@@ -120,7 +120,7 @@ public class PUZZLRContract : MonoBehaviour
 		transactionMessage.FromAddress = SetupUI.Singleton.enigmaAccount;
 		yield return StartCoroutine(ProcessPUZZLRTransaction(transactionTransferRequest, transactionMessage, transactionReceiptPolling => {
 			var result = transactionReceiptPolling.Result;
-			callback(result.BlockNumber.Value);
+			callback(result?.BlockNumber.Value ?? 0);
 		}));
 	}
 

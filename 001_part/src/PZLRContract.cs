@@ -57,8 +57,8 @@ public class PZLRContract : MonoBehaviour
 		};
 		transactionMessage.FromAddress = SetupUI.Singleton.enigmaAccount;
 		yield return StartCoroutine(ProcessPZLRTransaction(transactionTransferRequest, transactionMessage, transactionReceiptPolling => {
-			Debug.Log("BlockNumber: " + transactionReceiptPolling.Result.BlockNumber);
-			callback(transactionReceiptPolling.Result.BlockNumber.Value);
+			Debug.Log("BlockNumber: " + transactionReceiptPolling.Result?.BlockNumber);
+			callback(transactionReceiptPolling.Result?.BlockNumber.Value ?? 0);
 		}));
 	}
 
@@ -74,8 +74,8 @@ public class PZLRContract : MonoBehaviour
 		};
 		transactionMessage.FromAddress = SetupUI.Singleton.enigmaAccount;
 		yield return StartCoroutine(ProcessPZLRTransaction(transactionTransferRequest, transactionMessage, transactionReceiptPolling => {
-			Debug.Log("BlockNumber: " + transactionReceiptPolling.Result.BlockNumber);
-			callback(transactionReceiptPolling.Result.BlockNumber.Value);
+			Debug.Log("BlockNumber: " + transactionReceiptPolling.Result?.BlockNumber);
+			callback(transactionReceiptPolling.Result?.BlockNumber.Value ?? 0);
 		}));
 	}
 
@@ -120,7 +120,7 @@ public class PZLRContract : MonoBehaviour
 		transactionMessage.FromAddress = SetupUI.Singleton.enigmaAccount;
 		yield return StartCoroutine(ProcessPZLRTransaction(transactionTransferRequest, transactionMessage, transactionReceiptPolling =>{
 			var result = transactionReceiptPolling.Result;
-			callback(true);
+			callback(result?.HasErrors() == false);
 		}));
 	}
 
@@ -136,7 +136,7 @@ public class PZLRContract : MonoBehaviour
 		transactionMessage.FromAddress = SetupUI.Singleton.enigmaAccount;
 		yield return StartCoroutine(ProcessPZLRTransaction(transactionTransferRequest, transactionMessage, transactionReceiptPolling =>{
 			var result = transactionReceiptPolling.Result;
-			callback(true);
+			callback(result?.HasErrors() == false);
 		}));
 	}
 

@@ -14,7 +14,7 @@ public class PlayerData
 	public bool validate() {    
 		TimeSpan difference = DateTime.Now.Subtract(DateTime.Parse(timestamp));
 
-		if (difference.TotalSeconds < 30) return true;
+		if (difference.TotalSeconds >= 0 && difference.TotalSeconds < 30) return true;
 
 		return false;
 	}

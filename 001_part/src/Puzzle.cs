@@ -317,8 +317,8 @@ public class Puzzle : NetworkBehaviour
             }
 
             // get the percentage of the puzzle that should be filled
-            float completeFillPercentage = (puzzleConfiguration.sceneInformation[0]
-                .puzzles[0]
+            float completeFillPercentage = (puzzleConfiguration.sceneInformation[currentSceneIndex.Value]
+                .puzzles[currentPuzzleIndex.Value]
                 .fillPercentage) * 10;
 
             foreach (PooledObject pooledObject in pooledObjects)
@@ -834,7 +834,7 @@ public class Puzzle : NetworkBehaviour
             {
                 scoreText.SetText($"{total:000000000}");
             }
-            else
+            // and to the match's clients, a host's remote ones too
             {
                 foreach (PooledObject pooledObject2 in LevelManager.Singleton.pooledObjects.FindAll(x => x.matchId == match.matchId && (x.type == PoolObjectTypes.Agent || x.type == PoolObjectTypes.Player)))
                 {
@@ -1013,7 +1013,7 @@ public class Puzzle : NetworkBehaviour
 
         puzzle.Clear();
 
-        configuration = new NetworkVariable<FixedString4096Bytes>(default, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
+        _puzzleConfiguration = null;
 
         popperSpeed = _popperSpeed;
         popperSpeedIncrement = _popperSpeedIncrement;
@@ -1029,6 +1029,7 @@ public class Puzzle : NetworkBehaviour
             currentSceneIndex.Value = 0;
             matchId.Value = "";
             puzzlePrefabId.Value = "";
+            configuration.Value = default;
         }
     }
 }

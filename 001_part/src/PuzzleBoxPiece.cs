@@ -47,7 +47,7 @@ private void Awake()
     {
         gameObject.SetActive(false);
 
-        button.interactable = true;
+        button.interactable = false;
 
         Color color = new Color32(0, 0, 0, 0);
         // Alpha 0 makes the image transparent while keeping its RGB.
@@ -58,7 +58,7 @@ private void Awake()
     {
         gameObject.SetActive(true);
 
-        UnityWebRequest www = UnityWebRequestTexture.GetTexture(uri);
+        using UnityWebRequest www = UnityWebRequestTexture.GetTexture(uri);
 
         // Wait for download to complete
         yield return www.SendWebRequest();

@@ -197,7 +197,7 @@ public partial class PuzzlePiece : NetworkBehaviour
 
         if (snapDown == 1)
         {
-            transform.rotation = Quaternion.Euler(-180, startingRotation.Value.y, startingRotation.Value.z);
+            transform.rotation = Quaternion.Euler(-180, startingRotation.Value.eulerAngles.y, startingRotation.Value.eulerAngles.z);
         }
     }
 
@@ -218,7 +218,7 @@ public partial class PuzzlePiece : NetworkBehaviour
         {
             foreach (PooledObject po in LevelManager.Singleton.pooledObjects.FindAll(x => x.type == PoolObjectTypes.Player || x.type == PoolObjectTypes.Agent))
             {
-                if (IsHost || (IsServer && po.clientId == 0))
+                if (IsServer && po.clientId == 0)
                 {
                     RemovePuzzlePieceFromPuzzle(prefabId.Value.ToString(), po.ownerId, passClientId, po.type, puzzlePrefabId);
                     continue;
@@ -680,7 +680,11 @@ public partial class PuzzlePiece : NetworkBehaviour
         }
 
         float from = GetComponent<Renderer>().material.GetFloat("_alpha");
-        yield return null;
+        for (float t = 0; t < duration; t += Time.deltaTime)
+        {
+            GetComponent<Renderer>().material.SetFloat("_alpha", Mathf.Lerp(from, fade, t / duration));
+            yield return null;
+        }
         GetComponent<Renderer>().material.SetFloat("_alpha", fade);
         GetComponent<Renderer>().material.SetFloat("_intensity", intensity);
     }

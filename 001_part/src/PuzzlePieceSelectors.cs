@@ -190,10 +190,10 @@ public class PuzzlePieceConfiguration
         {
             string[] separator = new string[1] { "___" };
             puzzlePieceName = GameManager.trainingPuzzlePiece.ToString().Split(separator, StringSplitOptions.RemoveEmptyEntries)[1].ToLower().Replace("__", ".");
-            // FindIndex yields -1 when no unplaced piece matches, and SetPlayerPuzzlePiece is
-            // still called with it.
+            // FindIndex yields -1 when no unplaced piece matches, and then nothing is selected.
             i = puzzlePieceSelector.FindIndex(x => x.prefabId.Value.Equals(puzzlePieceName) && !x.inPosition.Value);
-            SetPlayerPuzzlePiece(i);
+            if (i != -1)
+                SetPlayerPuzzlePiece(i);
             return;
         }
         try
@@ -207,7 +207,8 @@ public class PuzzlePieceConfiguration
                 if (puzzlePiece != null)
                 {
                     // A named request is turned into an index and the method runs again with it;
-                    // when it matches the current index, it falls through to use the caller's i.
+                    // when it matches the current index, it falls through with that index, and a
+                    // name that matches no unplaced piece keeps the current one.
                     if (puzzlePieceName != puzzlePiece.name)
                     {
                         i = puzzlePieceSelector.FindIndex(x => x.name.Equals(puzzlePieceName) && !x.inPosition.Value);
@@ -219,6 +220,8 @@ public class PuzzlePieceConfiguration
                                 return;
                             }
                         }
+                        else
+                            return;
                     }
                 }
             }
@@ -320,7 +323,8 @@ public class PuzzlePieceConfiguration
     {
         if(!allowPuzzlePieceSelection)
             return;
-        int i = currentPuzzlePieceSelected + 1;
+        // Once the held piece is placed and let go, the next piece has moved into its index.
+        int i = currentPuzzlePieceSelected + (puzzlePiece == null ? 0 : 1);
         if (i >= puzzlePieceSelector.Count)
             i = 0;
         PuzzlePieceSelector(i, 1, null);

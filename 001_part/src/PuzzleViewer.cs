@@ -21,7 +21,7 @@ public class PuzzleViewer : MonoBehaviour
     {
         gameObject.SetActive(true);
         var url = SetupUI.Singleton.enigmaUrl + "images/pieces/" + uuid + "/puzzle.png";
-        UnityWebRequest www = UnityWebRequestTexture.GetTexture(url);
+        using UnityWebRequest www = UnityWebRequestTexture.GetTexture(url);
 
         yield return www.SendWebRequest();
         if(www.result != UnityWebRequest.Result.Success)

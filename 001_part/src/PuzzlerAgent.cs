@@ -95,7 +95,7 @@ public class PuzzlerAgent : Agent
             // Grab our vector actions
             float x = puzzlerController.agentSetting.speed * Mathf.Clamp(actions.ContinuousActions[0], -1f, 1f);
             float y = puzzlerController.agentSetting.speed * Mathf.Clamp(actions.ContinuousActions[1], -1f, 1f);
-            Vector2 direction = new Vector2(Mathf.Floor(x), Mathf.Floor(y));
+            Vector2 direction = new Vector2(Mathf.Round(x), Mathf.Round(y));
 
             // apply movement
             puzzlePiece.HandleMove(direction);

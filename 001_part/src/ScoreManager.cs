@@ -81,8 +81,8 @@ public class ScoreManager : MonoBehaviour
             highScoreboard = GetScoreboard(score);
             return;
         }
-        var _highScoreboard = GetScoreboard(highScoreboard.highScore);
-        if (_highScoreboard != null) highScoreboard = _highScoreboard;
+        var _highScoreboard = GetScoreboard(score);
+        if (_highScoreboard != null && _highScoreboard.highScore > highScoreboard.highScore) highScoreboard = _highScoreboard;
     }
 }
 [Serializable]

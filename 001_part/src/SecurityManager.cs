@@ -22,7 +22,7 @@ public class SecurityManager : MonoBehaviour
 
     public string AESEncryption(string inputData)
     {
-        AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
+        using AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
         myAes.BlockSize = 128;
         myAes.KeySize = 256;
         myAes.Key = Encoding.ASCII.GetBytes(key);
@@ -30,15 +30,15 @@ public class SecurityManager : MonoBehaviour
         myAes.Mode = System.Security.Cryptography.CipherMode.CBC;
         myAes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
 
-        byte[] encryptedBytes = Encoding.ASCII.GetBytes(inputData);
-        var encryptor = myAes.CreateEncryptor(myAes.Key, myAes.IV);
+        byte[] encryptedBytes = Encoding.UTF8.GetBytes(inputData);
+        using var encryptor = myAes.CreateEncryptor(myAes.Key, myAes.IV);
         
         return Convert.ToBase64String(encryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length));
     }
 
     public string AESDecryption(string inputData)
     {
-        AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
+        using AesCryptoServiceProvider myAes = new AesCryptoServiceProvider();
         myAes.BlockSize = 128;
         myAes.KeySize = 256;
         myAes.Key = Encoding.ASCII.GetBytes(key);
@@ -47,10 +47,10 @@ public class SecurityManager : MonoBehaviour
         myAes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
 
         byte[] encryptedBytes = Convert.FromBase64String(inputData);
-        var decryptor = myAes.CreateDecryptor();
+        using var decryptor = myAes.CreateDecryptor();
         byte[] decryptedData = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
 
-        string decryptedString = ASCIIEncoding.ASCII.GetString(decryptedData);
+        string decryptedString = Encoding.UTF8.GetString(decryptedData);
 
         return decryptedString;
     }

@@ -546,7 +546,8 @@ public class SetupUI : NetworkBehaviour
                 player.SpawnAsPlayerObject(clientId, false); // PlayerObject not visible to others
                 break;
             case "Lobby":
-                LobbyManager.Singleton.AddPlayerToQueue(clientId, message.mode);
+                if (approve)
+                    LobbyManager.Singleton.AddPlayerToQueue(clientId, message.mode);
                 callback.Invoke(false, null, approve, null, null); // null, approve, null, null -> don't instantiate a networked object, approve the connection, don't change pos, don't change rot
                 break;
             case "Shop":

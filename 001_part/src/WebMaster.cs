@@ -80,8 +80,8 @@ public class WebMaster : NetworkBehaviour
             yield return webRequest.SendWebRequest();
             string[] pages = uri.Split('/');
             int page = pages.Length - 1;
-            // On a connection error the delegate never runs and the level is not loaded.
-            if (webRequest.result == UnityWebRequest.Result.ConnectionError)
+            // On an error the delegate never runs and the level is not loaded.
+            if (webRequest.result != UnityWebRequest.Result.Success)
             {
                 Debug.Log(pages[page] + ": Error: " + webRequest.error);
             }
@@ -101,9 +101,9 @@ public class WebMaster : NetworkBehaviour
                 {
                     try
                     {
-                        // The total counts every puzzle in the first scene, and the loaded counter
-                        // restarts at zero before any download begins.
-                        totalTexuresToLoad = puzzleConfigurations.sceneInformation[0].puzzles.Count;
+                        // The total counts the remote puzzle images in the first scene, and the loaded
+                        // counter restarts at zero before any download begins.
+                        totalTexuresToLoad = puzzleConfigurations.sceneInformation[0].puzzles.FindAll(x => x.remoteTexture).Count;
                         remainingTexturesToLoad = 0;
                         foreach (PuzzleInformation puzzleInformation in puzzleConfigurations.sceneInformation[0]
                                      .puzzles)
@@ -111,6 +111,8 @@ public class WebMaster : NetworkBehaviour
                             if (puzzleInformation.remoteTexture)
                                 LoadPuzzleTexture(match, puzzleInformation, puzzleInformation.textureURL);
                         }
+                        if (totalTexuresToLoad == 0)
+                            SimpleMethod(loadCompleteFunction, match);
                     }
                     catch (System.ArgumentOutOfRangeException e)
                     {
@@ -133,15 +135,15 @@ public class WebMaster : NetworkBehaviour
 
     IEnumerator SetPuzzleTexture(string url, FixedString64Bytes matchId, ulong ownerId)
     {
-        UnityWebRequest uwr = UnityWebRequestTexture.GetTexture(url);
+        using UnityWebRequest uwr = UnityWebRequestTexture.GetTexture(url);
         yield return uwr.SendWebRequest();
 
         try
         {
             Texture2D texture2D;
-            // Only a connection error falls back to the default image, and any other result is
-            // read as a downloaded texture.
-            if (uwr.result == UnityWebRequest.Result.ConnectionError)
+            // A failed request falls back to the default image, and a successful one is read as a
+            // downloaded texture.
+            if (uwr.result != UnityWebRequest.Result.Success)
             {
                 texture2D = Resources.Load<Texture2D>("Textures/default");
             }
@@ -169,10 +171,10 @@ public class WebMaster : NetworkBehaviour
 
     IEnumerator SetTexture(Match match, PuzzleInformation p, string url)
     {
-        UnityWebRequest uwr = UnityWebRequestTexture.GetTexture(url);
+        using UnityWebRequest uwr = UnityWebRequestTexture.GetTexture(url);
         yield return uwr.SendWebRequest();
 
-        if (uwr.result == UnityWebRequest.Result.ConnectionError)
+        if (uwr.result != UnityWebRequest.Result.Success)
         {
             p.texture = Resources.Load<Texture2D>("Textures/default");
             Debug.Log(uwr.result);

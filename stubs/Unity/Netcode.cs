@@ -70,6 +70,16 @@ namespace Unity.Netcode
         public ClientRpcSendParams Send;
     }
 
+    public struct ServerRpcReceiveParams
+    {
+        public ulong SenderClientId;
+    }
+
+    public struct ServerRpcParams
+    {
+        public ServerRpcReceiveParams Receive;
+    }
+
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();

@@ -39,6 +39,29 @@ public class PlayTests
         Assert.All(World.Puzzle.puzzle, x => Assert.False(x.inPosition.Value));
         World.Play(GameManager.Mode.NORMAL);
         Assert.Equal(3, World.Puzzle.puzzle.Count(x => x.inPosition.Value));
+
+        // the next puzzle fills by its own percentage
+        Puzzle puzzle = World.Puzzle;
+        PuzzleConfiguration configuration = puzzle.puzzleConfiguration;
+        configuration.sceneInformation[0].puzzles[1].fillPercentage = 10;
+        puzzle.configuration.Value = SecurityManager.Singleton.Compress(JsonUtility.ToJson(configuration));
+        LevelManager.Singleton.NextLevel(World.Player.NetworkObjectId);
+        Assert.Equal("puzzle.002", World.Puzzle.puzzlePrefabId.Value.ToString());
+        Assert.Equal(0, World.Puzzle.puzzle.Count(x => x.inPosition.Value));
+    }
+
+    [Fact]
+    public void AConfigurationErrorLoadsNoLevel()
+    {
+        World.Start("Menu", "--enigmaUrl", World.enigmaUrl + "missing/");
+        World.Until(() => Play.Canvas() == "MAIN");
+        string printed = World.Printed(() =>
+        {
+            SetupUI.Singleton.InitializeGameMode(GameManager.Mode.NORMAL);
+            PlayerLoop.Run(3);
+        });
+        Assert.DoesNotContain("Exception", printed);
+        Assert.Null(World.Puzzle);
     }
 
     [Fact]

@@ -19,6 +19,7 @@ public class SecurityTests
         string encrypted = security.AESEncryption(secret);
         Assert.NotEqual(secret, encrypted);
         Assert.Equal(secret, security.AESDecryption(encrypted));
+        Assert.Equal("Café Zoë", security.AESDecryption(security.AESEncryption("Café Zoë")));
         string json = JsonUtility.ToJson(new PuzzleConfiguration { textureCount = 7 });
         Assert.Equal(json, security.Decompress(security.Compress(json)));
     }
@@ -38,9 +39,11 @@ public class SecurityTests
     {
         Assert.True(new PlayerData { timestamp = DateTime.Now.ToString() }.validate());
         Assert.False(new PlayerData { timestamp = DateTime.Now.AddSeconds(-31).ToString() }.validate());
+        Assert.False(new PlayerData { timestamp = DateTime.Now.AddHours(1).ToString() }.validate());
         Assert.Throws<FormatException>(() => new PlayerData { timestamp = "yesterday" }.validate());
         Assert.True(new EnigmaPuzzleResponse { timestamp = DateTime.Now.ToString() }.validate());
         Assert.False(new EnigmaPuzzleResponse { timestamp = DateTime.Now.AddSeconds(-31).ToString() }.validate());
+        Assert.False(new EnigmaPuzzleResponse { timestamp = DateTime.Now.AddHours(1).ToString() }.validate());
         Assert.Throws<FormatException>(() => new EnigmaPuzzleResponse { timestamp = "" }.validate());
     }
 }

@@ -102,6 +102,7 @@ public class TokenTests
         Assert.True(Wait<bool>(cb => PZLRContract.Singleton.WithdrawEtherFromPZLR(pocket, BigInteger.Pow(10, 18), cb)));
         Assert.Equal(held - 1, Result(PZLRContract.Singleton.CheckEtherBalance()));
         Assert.Equal(BigInteger.Pow(10, 18), web3.Eth.GetBalance.SendRequestAsync(pocket).Result.Value);
+        Assert.False(Wait<bool>(cb => PZLRContract.Singleton.WithdrawEtherFromPZLR(pocket, BigInteger.Pow(10, 30), cb)));
     }
 
     [Fact]
@@ -119,7 +120,7 @@ public class TokenTests
             .QueryAsync<bool>(contracts.PUZZLR, new IsApprovedForAllFunction { Account = Chain.enigmaAccount, Operator = buyer }).Result);
 
         string url = OpenedUrl(() => PUZZLRContract.Singleton.PurchasePUZZLR(Chain.player, new List<BigInteger> { 10003, 10004 }));
-        Assert.Contains("message=Purchase PUZZLR 10003,10004", Uri.UnescapeDataString(url));
+        Assert.Contains("message=Purchase PUZZLR 10003,10004", url);
         Assert.Contains("address='" + Chain.player + "'", Decrypted(url));
         Assert.Contains("tokens=[10003,10004]", Decrypted(url));
     }

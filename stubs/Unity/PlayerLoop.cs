@@ -16,7 +16,7 @@ namespace UnityEngine
         internal static readonly List<Object> pendingDestroy = new List<Object>();
         internal static readonly List<Action> endOfFrame = new List<Action>();
         static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
-        static readonly MainThreadContext context = new MainThreadContext();
+        static MainThreadContext context = new MainThreadContext();
 
         sealed class MainThreadContext : SynchronizationContext
         {
@@ -93,7 +93,8 @@ namespace UnityEngine
             foreach (GameObject g in objects.ToList()) DestroyNow(g);
             pendingDestroy.Clear();
             endOfFrame.Clear();
-            context.posts.Clear();
+            // continuations of the last start's awaits keep the old context and never run
+            context = new MainThreadContext();
             Time.time = 0;
             Time.timeScale = 1;
             Time.frameCount = 0;

@@ -113,10 +113,10 @@ public class AudioManager : NetworkBehaviour
         puzzlePieceAudioIndex++;
     }
 
-    public void PlayAudioSource(int x = 0)
+    public void PlayAudioSource(int index = 0)
     {
         if (audioCoroutine != null) { StopCoroutine(audioCoroutine); }
-        audioSource.PlayOneShot(LevelManager.Singleton.audioInformation.audioInformation[x].audioClip, PuzzleSettings.puzzleVolume);
+        audioSource.PlayOneShot(LevelManager.Singleton.audioInformation.audioInformation[index].audioClip, PuzzleSettings.puzzleVolume);
         audioCoroutine = ResetAudioIndex(5f);
         StartCoroutine(audioCoroutine);
     }

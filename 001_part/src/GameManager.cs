@@ -29,16 +29,13 @@ namespace PuzzleEQ
         }
 
         /// <summary>
-        /// DISABLED (also named DISABLE and NOOB) is play without training; PIECE is PUZZLEPIECE.
+        /// DISABLED is play without training.
         /// </summary>
         public enum TrainingMode
         {
             DISABLED,
-            DISABLE = DISABLED,
-            NOOB = DISABLED,
             PUZZLE,
-            PUZZLEPIECE,
-            PIECE = PUZZLEPIECE
+            PUZZLEPIECE
         }
 
         /// <summary>
@@ -55,13 +52,9 @@ namespace PuzzleEQ
             PUZZLE__001___PIECE__006
         }
 
-        /// <summary>
-        /// Mouse is the Desktop device.
-        /// </summary>
         public enum InputDeviceType
         {
             Desktop,
-            Mouse = Desktop,
             Mobile,
             XR
         }

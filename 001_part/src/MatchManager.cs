@@ -29,9 +29,9 @@ public class MatchManager : MonoBehaviour
         foreach (PooledObject puzzler in puzzlers)
         {
             puzzler.matchId = match.matchId;
-            Puzzlers puzzlers1 = puzzler.networkObject.GetComponent<Puzzlers>();
-            puzzlers1.matchId.Value = match.matchId;
-            puzzlers1.playerObject.GetComponent<PuzzlerController>().matchId = match.matchId;
+            Puzzlers puzzlerComponent = puzzler.networkObject.GetComponent<Puzzlers>();
+            puzzlerComponent.matchId.Value = match.matchId;
+            puzzlerComponent.playerObject.GetComponent<PuzzlerController>().matchId = match.matchId;
         }
 
         ScoreManager.Singleton.InitScoreboard(match);

@@ -54,9 +54,9 @@ public class PUZZLRContract : MonoBehaviour
 		var changes = await transferEventHandler.GetAllChangesAsync(filter);
 
 		// Loop through the results to collect the token ids
-		foreach (EventLog<TransferBatchEventDTO> winner in changes)
+		foreach (EventLog<TransferBatchEventDTO> transferBatch in changes)
 		{
-			foreach (BigInteger id in winner.Event.Ids)
+			foreach (BigInteger id in transferBatch.Event.Ids)
 			{
 				assets.Add(id);
 			}

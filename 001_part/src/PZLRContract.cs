@@ -47,13 +47,13 @@ public class PZLRContract : MonoBehaviour
 	public IEnumerator Reject(string spender, System.Action<BigInteger> callback)
 	{
 		yield return new WaitForSeconds(SetupUI.Singleton.enigmaTimeout);
-		var blockNumber = BigInteger.Parse("0");
+		var amount = BigInteger.Parse("0");
 		var transactionTransferRequest = new TransactionSignedUnityRequest(SetupUI.Singleton.blockchain, SetupUI.Singleton.enigmaPrivateKey);
 		transactionTransferRequest.UseLegacyAsDefault = true;
 		var transactionMessage = new ApproveFunction
 		{
 			Spender = spender,
-			Amount = blockNumber
+			Amount = amount
 		};
 		transactionMessage.FromAddress = SetupUI.Singleton.enigmaAccount;
 		yield return StartCoroutine(ProcessPZLRTransaction(transactionTransferRequest, transactionMessage, transactionReceiptPolling => {

@@ -261,14 +261,14 @@ public class Puzzle : NetworkBehaviour
 
         allPiecesInPosition.Value = puzzle.FirstOrDefault(x => x.inPosition.Value == false) == null;
 
-        // enable collider of PooledObject networkObject
+        // mark each of the owner's puzzles as having all its pieces in position
         if (allPiecesInPosition.Value && LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == puzzleOwnerPooledObject.ownerId && x.type == PoolObjectTypes.Puzzle).Count > 0)
         {
-            foreach (PooledObject puzzlePiece in LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == puzzleOwnerPooledObject.ownerId && x.type == PoolObjectTypes.Puzzle))
+            foreach (PooledObject pooledPuzzle in LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == puzzleOwnerPooledObject.ownerId && x.type == PoolObjectTypes.Puzzle))
             {
-                if (puzzlePiece.networkObject.IsSpawned && puzzlePiece.networkObject.GetComponent<Puzzle>().allPiecesInPosition.Value == false)
+                if (pooledPuzzle.networkObject.IsSpawned && pooledPuzzle.networkObject.GetComponent<Puzzle>().allPiecesInPosition.Value == false)
                 {
-                    puzzlePiece.networkObject.GetComponent<Puzzle>().allPiecesInPosition.Value = true;
+                    pooledPuzzle.networkObject.GetComponent<Puzzle>().allPiecesInPosition.Value = true;
                 }
             }
         }
@@ -307,7 +307,7 @@ public class Puzzle : NetworkBehaviour
             // get the puzzlers to make puzzle pieces for: the one that owns this puzzle, or every agent when training
             List<PooledObject> pooledObjects = new List<PooledObject>();
 
-            if (SetupUI.Singleton.trainingMode == GameManager.TrainingMode.NOOB)
+            if (SetupUI.Singleton.trainingMode == GameManager.TrainingMode.DISABLED)
             {
                 pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == puzzleOwnerPooledObject.ownerId && x.type == puzzleOwnerPooledObject.type);
             }
@@ -663,7 +663,7 @@ public class Puzzle : NetworkBehaviour
     {
         try
         {
-            if (puzzleOwnerId.Value != NetworkManager.SpawnManager.GetLocalPlayerObject().NetworkObjectId || SetupUI.Singleton.trainingMode != GameManager.TrainingMode.NOOB) return;
+            if (puzzleOwnerId.Value != NetworkManager.SpawnManager.GetLocalPlayerObject().NetworkObjectId || SetupUI.Singleton.trainingMode != GameManager.TrainingMode.DISABLED) return;
             // create new gameobject named PuzzlePiece_peek under peekShell
 
             GameObject puzzlePiecePeek = new GameObject($"{p.name}_peek")
@@ -836,9 +836,9 @@ public class Puzzle : NetworkBehaviour
             }
             // and to the match's clients, a host's remote ones too
             {
-                foreach (PooledObject pooledObject2 in LevelManager.Singleton.pooledObjects.FindAll(x => x.matchId == match.matchId && (x.type == PoolObjectTypes.Agent || x.type == PoolObjectTypes.Player)))
+                foreach (PooledObject puzzler in LevelManager.Singleton.pooledObjects.FindAll(x => x.matchId == match.matchId && (x.type == PoolObjectTypes.Agent || x.type == PoolObjectTypes.Player)))
                 {
-                    clientIds.Add(pooledObject2.clientId);
+                    clientIds.Add(puzzler.clientId);
                 }
 
                 clientRpcParams.Send.TargetClientIds = clientIds.ToArray();
@@ -900,11 +900,11 @@ public class Puzzle : NetworkBehaviour
         PopPuzzlePiece();
     }
 
-    private void DetectPuzzleActivation(bool o, bool n)
+    private void DetectPuzzleActivation(bool previousValue, bool newValue)
     {
-        if (o == false)
+        if (previousValue == false)
         {
-            if (n == true)
+            if (newValue == true)
             {
                 if (!IsHost)
                 {
@@ -941,7 +941,7 @@ public class Puzzle : NetworkBehaviour
         }
     }
 
-    private void DetectAllPiecesInPosition(bool o, bool n)
+    private void DetectAllPiecesInPosition(bool previousValue, bool newValue)
     {
     }
 

@@ -328,9 +328,9 @@ public partial class PuzzlePiece : NetworkBehaviour
             distance = Vector3.Distance(startingPosition.Value, localPosition);
         }
 
-        float d = trainingMode == GameManager.TrainingMode.PUZZLE ? 0.5f : 0.05f;
+        float snapDistance = trainingMode == GameManager.TrainingMode.PUZZLE ? 0.5f : 0.05f;
 
-        if (distance <= d)
+        if (distance <= snapDistance)
         {
             if (IsServer)
             {
@@ -391,16 +391,16 @@ public partial class PuzzlePiece : NetworkBehaviour
     }
 
     [ServerRpc(RequireOwnership = false)]
-    void SetPuzzlePieceInPositionServerRpc(bool i)
+    void SetPuzzlePieceInPositionServerRpc(bool isInPosition)
     {
-        SetPuzzlePieceInPosition(i);
+        SetPuzzlePieceInPosition(isInPosition);
     }
 
-    void SetPuzzlePieceInPosition(bool i)
+    void SetPuzzlePieceInPosition(bool isInPosition)
     {
-        inPosition.Value = i;
+        inPosition.Value = isInPosition;
 
-        if (!i)
+        if (!isInPosition)
         {
             puzzlebox.Value = true;
             movable.Value = true;
@@ -701,12 +701,12 @@ public partial class PuzzlePiece : NetworkBehaviour
         }
     }
 
-    void DetectPuzzlePieceInPosition(bool o, bool n)
+    void DetectPuzzlePieceInPosition(bool previousValue, bool newValue)
     {
         try
         {
 
-            if (n) // changed to true
+            if (newValue) // changed to true
             {
                 shell.GetComponent<MeshRenderer>().material.SetColor("_color", ownerPooledObject.networkObject.GetComponent<Puzzlers>().highlight);
                 shell.GetComponent<MeshRenderer>().material.SetFloat("_intensity", 1);

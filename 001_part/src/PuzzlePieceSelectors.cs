@@ -158,9 +158,9 @@ public class PuzzlePieceConfiguration
         matchId = _matchId.Value;
         var isAgent = GetComponent<Puzzlers>().isAgent;
 
-        foreach(var poolobj in LevelManager.Singleton.pooledObjects.FindAll(x => x.matchId == matchId && x.type == PoolObjectTypes.PuzzlePiece && x.ownerId == NetworkObjectId))
+        foreach(var pooledObject in LevelManager.Singleton.pooledObjects.FindAll(x => x.matchId == matchId && x.type == PoolObjectTypes.PuzzlePiece && x.ownerId == NetworkObjectId))
         {
-            var pieceToAdd = poolobj.networkObject.gameObject.GetComponent<PuzzlePiece>();
+            var pieceToAdd = pooledObject.networkObject.gameObject.GetComponent<PuzzlePiece>();
             if(!pieceToAdd.inPosition.Value && pieceToAdd.activated)
             {
                 if(!puzzlePieces.Contains(pieceToAdd))
@@ -177,10 +177,10 @@ public class PuzzlePieceConfiguration
     }
 
     /// <summary>
-    /// i indexes the unplaced list, ord is the step direction (+1, -1 or 0) used to skip placed
+    /// i indexes the unplaced list, direction is the step (+1, -1 or 0) used to skip placed
     /// pieces, and puzzlePieceName picks a piece by name.
     /// </summary>
-    public void PuzzlePieceSelector(int i = 0, int ord = 0, string puzzlePieceName = null)
+    public void PuzzlePieceSelector(int i = 0, int direction = 0, string puzzlePieceName = null)
     {
         if (!allowPuzzlePieceSelection)
             return;
@@ -234,14 +234,14 @@ public class PuzzlePieceConfiguration
             puzzlePiece = puzzlePieceSelector[i];
             if (puzzlePiece.inPosition.Value)
             {
-                int i1 = i + ord;
+                int nextIndex = i + direction;
                 // The wrap test uses Count - 1, so stepping forward onto the last index goes to 0
                 // instead.
-                if (i1 >= puzzlePieceSelector.Count - 1)
-                    i1 = 0;
-                if (i1 < 0)
-                    i1 = puzzlePieceSelector.Count - 1;
-                PuzzlePieceSelector(i1, ord, null);
+                if (nextIndex >= puzzlePieceSelector.Count - 1)
+                    nextIndex = 0;
+                if (nextIndex < 0)
+                    nextIndex = puzzlePieceSelector.Count - 1;
+                PuzzlePieceSelector(nextIndex, direction, null);
             }
             else
             {

@@ -115,11 +115,11 @@ public class PuzzlerAgent : Agent
         try
         {
             Vector3 targetPosition = puzzlePiece.startingPosition.Value;
-            Vector3 startingPosition = (targetPosition - puzzlePiece.transform.localPosition).normalized;
+            Vector3 direction = (targetPosition - puzzlePiece.transform.localPosition).normalized;
             float distance = Vector3.Distance(puzzlePiece.transform.localPosition, targetPosition);
 
 
-            sensor.AddObservation(startingPosition);
+            sensor.AddObservation(direction);
             sensor.AddObservation(distance);
         }
         catch (NullReferenceException) { return; }
@@ -196,7 +196,7 @@ public class PuzzlerAgent : Agent
 
             // Check to see if all pieces are in the puzzle
             // Static pieces will need to be moved out of place
-            if (GameManager.trainingMode != GameManager.TrainingMode.DISABLE)
+            if (GameManager.trainingMode != GameManager.TrainingMode.DISABLED)
             {
                 switch (GameManager.trainingMode)
                 {

@@ -134,7 +134,7 @@ public class PuzzlerController : MonoBehaviour
     public ulong ownerId;
     public List<PlayerPositionScriptable> playerPositionPresets = new List<PlayerPositionScriptable> { };
     public bool usePlayerPresets;
-    bool peakEnabled = false;
+    bool peekEnabled = false;
     bool touched = false;
     bool modifier;
     public PuzzlerHand puzzlerHand;
@@ -416,13 +416,13 @@ public class PuzzlerController : MonoBehaviour
         switch (context.phase)
         {
             case InputActionPhase.Performed:
-                peakEnabled = true;
+                peekEnabled = true;
                 // Holding the peek input adds the "Puzzle Peek" layer to the camera; releasing
                 // removes it. Movement input is ignored while peeking.
                 mainCamera.cullingMask |= (1 << LayerMask.NameToLayer("Puzzle Peek"));
                 break;
             case InputActionPhase.Canceled:
-                peakEnabled = false;
+                peekEnabled = false;
                 mainCamera.cullingMask &= ~(1 << LayerMask.NameToLayer("Puzzle Peek"));
                 break;
             default:
@@ -436,7 +436,7 @@ public class PuzzlerController : MonoBehaviour
         if(puzzlePiece == null)
             return;
 
-        if(peakEnabled)
+        if(peekEnabled)
             return;
 
         Vector3 handPosition;
@@ -459,7 +459,7 @@ public class PuzzlerController : MonoBehaviour
     public void OnMoveAction(InputAction.CallbackContext context)
     {
         
-        if(peakEnabled)
+        if(peekEnabled)
             return;
 
         if(puzzlePiece == null)
@@ -483,7 +483,7 @@ public class PuzzlerController : MonoBehaviour
 
     public void OnDragAction(InputAction.CallbackContext context)
     {
-        if(peakEnabled)
+        if(peekEnabled)
             return;
 
         if(puzzlePiece == null)
@@ -563,14 +563,13 @@ public class PuzzlerController : MonoBehaviour
     {
         // The input is treated as viewport coordinates (0 to 1) and turned into screen pixels
         // first.
-        Vector3 aux = mainCamera.ViewportToScreenPoint(new Vector3(touchPosition.x, touchPosition.y, 0));
-        Vector2 asd = new Vector2(aux.x,aux.y);
-        OnTouchDrag(asd);
+        Vector3 screenPosition = mainCamera.ViewportToScreenPoint(new Vector3(touchPosition.x, touchPosition.y, 0));
+        OnTouchDrag(new Vector2(screenPosition.x,screenPosition.y));
     }
 
     void OnTouchDrag(Vector2 touchPosition)
     {
-        if(peakEnabled)
+        if(peekEnabled)
             return;
         
         if(puzzlePiece == null)
@@ -590,8 +589,8 @@ public class PuzzlerController : MonoBehaviour
         
         // The piece goes at a set depth just past the near clip plane, offset by the puzzle's
         // pieceAddToNearClipPlane.
-        Vector3 nTouchPosition = mainCamera.ScreenToWorldPoint(new Vector3(touchPosition.x, touchPosition.y, mainCamera.nearClipPlane + puzzle.pieceAddToNearClipPlane));
-        puzzlePiece.HandleMove(nTouchPosition);
+        Vector3 worldPosition = mainCamera.ScreenToWorldPoint(new Vector3(touchPosition.x, touchPosition.y, mainCamera.nearClipPlane + puzzle.pieceAddToNearClipPlane));
+        puzzlePiece.HandleMove(worldPosition);
     }
 
     void OnTouchEnded(Vector3 touchPosition)

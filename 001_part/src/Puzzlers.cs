@@ -75,7 +75,7 @@ public class Puzzlers : NetworkBehaviour
         }
     }
 
-    private void DetectMatchIdChange(FixedString128Bytes o, FixedString128Bytes n)
+    private void DetectMatchIdChange(FixedString128Bytes previousValue, FixedString128Bytes newValue)
     {
         if (IsServer && IsHost) {
             DetectPuzzlerActivation(NetworkObject.NetworkObjectId, matchId.Value.ToString());

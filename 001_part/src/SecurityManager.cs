@@ -30,10 +30,10 @@ public class SecurityManager : MonoBehaviour
         myAes.Mode = System.Security.Cryptography.CipherMode.CBC;
         myAes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
 
-        byte[] encryptedBytes = Encoding.UTF8.GetBytes(inputData);
+        byte[] inputBytes = Encoding.UTF8.GetBytes(inputData);
         using var encryptor = myAes.CreateEncryptor(myAes.Key, myAes.IV);
         
-        return Convert.ToBase64String(encryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length));
+        return Convert.ToBase64String(encryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length));
     }
 
     public string AESDecryption(string inputData)

@@ -96,7 +96,7 @@ public class SetupUI : NetworkBehaviour
     public bool allowPZLRMode = false;
     [HeaderAttribute("------------UI Settings------------")]
     public bool cursorLock = false;
-    public GameManager.InputDeviceType inputDeviceType = GameManager.InputDeviceType.Mouse;
+    public GameManager.InputDeviceType inputDeviceType = GameManager.InputDeviceType.Desktop;
     [HeaderAttribute("------------Player Settings------------")]
     public string address;
     private string dataFile;
@@ -107,7 +107,7 @@ public class SetupUI : NetworkBehaviour
     public GameManager.GameStates gameState; // Hold the gameState before loading the scene
 
     [HeaderAttribute("------------Training Settings------------")]
-    public GameManager.TrainingMode trainingMode = GameManager.TrainingMode.PIECE;
+    public GameManager.TrainingMode trainingMode = GameManager.TrainingMode.PUZZLEPIECE;
     [SerializeField]
     public GameManager.TrainingPuzzlePiece trainingPuzzlePiece;
 

@@ -25,7 +25,7 @@ public class WebMaster : NetworkBehaviour
 
     public PuzzleDelegate loadCompleteFunction;
 
-    int totalTexuresToLoad, remainingTexturesToLoad;
+    int totalTexturesToLoad, loadedTextures;
 
     PuzzleConfiguration puzzleConfigurations;
 
@@ -95,7 +95,7 @@ public class WebMaster : NetworkBehaviour
                 // finish.
                 if (IsServer)
                 {
-                    SimpleMethod(loadCompleteFunction, match);
+                    InvokeDelegate(loadCompleteFunction, match);
                 }
                 else
                 {
@@ -103,16 +103,16 @@ public class WebMaster : NetworkBehaviour
                     {
                         // The total counts the remote puzzle images in the first scene, and the loaded
                         // counter restarts at zero before any download begins.
-                        totalTexuresToLoad = puzzleConfigurations.sceneInformation[0].puzzles.FindAll(x => x.remoteTexture).Count;
-                        remainingTexturesToLoad = 0;
+                        totalTexturesToLoad = puzzleConfigurations.sceneInformation[0].puzzles.FindAll(x => x.remoteTexture).Count;
+                        loadedTextures = 0;
                         foreach (PuzzleInformation puzzleInformation in puzzleConfigurations.sceneInformation[0]
                                      .puzzles)
                         {
                             if (puzzleInformation.remoteTexture)
                                 LoadPuzzleTexture(match, puzzleInformation, puzzleInformation.textureURL);
                         }
-                        if (totalTexuresToLoad == 0)
-                            SimpleMethod(loadCompleteFunction, match);
+                        if (totalTexturesToLoad == 0)
+                            InvokeDelegate(loadCompleteFunction, match);
                     }
                     catch (System.ArgumentOutOfRangeException e)
                     {
@@ -129,7 +129,7 @@ public class WebMaster : NetworkBehaviour
 
     public void GetPuzzleTexture(string url, FixedString64Bytes matchId, ulong ownerId)
     {
-        totalTexuresToLoad = 1;
+        totalTexturesToLoad = 1;
         StartCoroutine(SetPuzzleTexture(url, matchId, ownerId));
     }
 
@@ -184,19 +184,19 @@ public class WebMaster : NetworkBehaviour
             p.texture = DownloadHandlerTexture.GetContent(uwr);
         }
 
-        remainingTexturesToLoad++;
+        loadedTextures++;
         // The level loads only when this count equals the total set in GetRequest, so the last
         // texture to finish, in whatever order the downloads end, triggers the completion
         // delegate.
-        if (remainingTexturesToLoad == totalTexuresToLoad)
+        if (loadedTextures == totalTexturesToLoad)
         {
-            SimpleMethod(loadCompleteFunction, match);
+            InvokeDelegate(loadCompleteFunction, match);
         }
 
         yield break;
     }
 
-    void SimpleMethod(PuzzleDelegate method, Match match)
+    void InvokeDelegate(PuzzleDelegate method, Match match)
     {
         method(match);
     }

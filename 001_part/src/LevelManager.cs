@@ -175,7 +175,7 @@ public class LevelManager : NetworkBehaviour
     /// </summary>
     public void DetectMatchMaking(bool force)
     {
-        int playersPerMatch = Mathf.Clamp((int)SetupUI.Singleton.playersPerMatch, 1, 5);
+        int playersPerMatch = Mathf.Clamp((int)SetupUI.Singleton.playersPerMatch, (int)GameManager.PlayersPerMatch.ONE_PLAYER, (int)GameManager.PlayersPerMatch.FIVE_PLAYER);
         List<PooledObject> waiting = pooledObjects.FindAll(x => x.type == PoolObjectTypes.Player && string.IsNullOrEmpty(x.matchId) && x.networkObject != null);
 
         if (waiting.Count == 0)

@@ -65,7 +65,7 @@ public class LobbyManager : MonoBehaviour
         if (queue == null)
         {
             // as SetupUI.InitializeGameMode sets the players of the battle modes
-            queue = new PlayerQueue { mode = mode, playersPerMatch = mode == GameManager.Mode.BATTLE ? 2 : 3 };
+            queue = new PlayerQueue { mode = mode, playersPerMatch = (int)(mode == GameManager.Mode.BATTLE ? GameManager.PlayersPerMatch.TWO_PLAYER : GameManager.PlayersPerMatch.THREE_PLAYER) };
             queues.Add(queue);
         }
 

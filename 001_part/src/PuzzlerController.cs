@@ -530,7 +530,7 @@ public class PuzzlerController : MonoBehaviour
             // A dedicated server has no pointer, so it skips this; a host still handles it.
             if(puzzlerNetworkObject.NetworkManager.IsServer && !puzzlerNetworkObject.NetworkManager.IsHost)
                 return;
-            if(puzzle == null || GameManager.gameState == GameManager.GameStates.Paused || GameManager.gameState == 0)
+            if(puzzle == null || GameManager.gameState == GameManager.GameStates.Paused || GameManager.gameState == GameManager.GameStates.None)
                 return;
             Ray ray = mainCamera.ScreenPointToRay(context.ReadValue<Vector2>());
             switch (context.phase)

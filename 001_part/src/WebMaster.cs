@@ -35,7 +35,7 @@ public class WebMaster : NetworkBehaviour
 
     public void LoadGameConfigurations(Match match, List<int> puzzles)
     {
-        LoadGameConfigurations(match, 48, puzzles);
+        LoadGameConfigurations(match, (int)GameManager.PuzzlePieceCount.ONE_PLAYER, puzzles);
     }
 
     public void LoadGameConfigurations(Match match, int prefabLimit, List<int> puzzles = null)

@@ -186,7 +186,7 @@ public class CanvasActions : NetworkBehaviour
 
         canvasActionText.enabled = false;
         canvasActionNotes.enabled = false;
-        EventSystem.current.GetComponent<EventSystem>().SetSelectedGameObject(null);
+        EventSystem.current.SetSelectedGameObject(null);
         PauseMenu.SetActive(true);
     }
 

@@ -84,7 +84,7 @@ public class PUZZLRContract : MonoBehaviour
 		for (int i = SetupUI.Singleton.earliestTokenId; i <= latestTokenId; i++)
 		{
 			accounts.Add(account);
-			ids.Add(BigInteger.Parse(i.ToString()));
+			ids.Add(i);
 		}
 		yield return queryResult.Query(new BalanceOfBatchFunction { Accounts = accounts, Ids = ids }, SetupUI.Singleton.contractAddresses.PUZZLR);
 		if (queryResult.Exception == null)

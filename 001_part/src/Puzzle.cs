@@ -212,7 +212,6 @@ public class Puzzle : NetworkBehaviour
             PuzzlePiece instantiatedPuzzlePiece = networkObject.gameObject.GetComponent<PuzzlePiece>();
 
             instantiatedPuzzlePiece.prefabId.Value = new(puzzlePiece.prefabId);
-            instantiatedPuzzlePiece.prefabId.Value = new(puzzlePiece.prefabId);
             instantiatedPuzzlePiece.startingPosition.Value = position;
             instantiatedPuzzlePiece.startingRotation.Value = rotation;
             instantiatedPuzzlePiece.startingScale.Value = puzzlePiece.scale;
@@ -445,7 +444,7 @@ public class Puzzle : NetworkBehaviour
         List<PooledObject> pooledObjects = LevelManager.Singleton.pooledObjects.FindAll(x => x.ownerId == ownerId && x.type == PoolObjectTypes.PuzzlePiece);
         foreach (PooledObject pooledObject in pooledObjects)
         {
-            fillPercentageUpdate = (((float)enabledObjects / (float)pooledObjects.Count) * 100);
+            fillPercentageUpdate = (((float)enabledObjects / pooledObjects.Count) * 100);
 
             PuzzlePiece puzzlePiece = pooledObject.networkObject.gameObject.GetComponent<PuzzlePiece>();
 
@@ -827,8 +826,6 @@ public class Puzzle : NetworkBehaviour
 
             score.score = match.puzzlePieces.FindAll(x => x.ownerId.Equals(ownerId)).Sum(x => x.point);
             int total = score.totalScore + score.score;
-
-            PooledObject pooledObject = LevelManager.Singleton.pooledObjects.Find(x => x.matchId == match.matchId && (x.type == PoolObjectTypes.Agent || x.type == PoolObjectTypes.Player) && x.ownerId == ownerId);
 
             if (IsHost)
             {

@@ -129,7 +129,7 @@ public partial class PuzzlePiece : NetworkBehaviour
     {
         trainingMode = GameManager.trainingMode;
         audioManager = LevelManager.Singleton.audioManager;
-        ownerPooledObject = LevelManager.Singleton.pooledObjects.Find(x => x.networkObject.NetworkObjectId == ownerId.Value); ;
+        ownerPooledObject = LevelManager.Singleton.pooledObjects.Find(x => x.networkObject.NetworkObjectId == ownerId.Value);
     }
 
     [ServerRpc(RequireOwnership = false)]

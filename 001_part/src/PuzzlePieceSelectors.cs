@@ -73,11 +73,10 @@ public class PuzzlePieceConfiguration
     {
         get
         {
-            List<PuzzlePiece> newPuzzlePieces = puzzlePieces.FindAll(x =>
+            return puzzlePieces.FindAll(x =>
             {
                 return !x.inPosition.Value;
             });
-            return newPuzzlePieces;
         }
         set
         {

@@ -439,17 +439,9 @@ public class PuzzlerController : MonoBehaviour
         if(peekEnabled)
             return;
 
-        Vector3 handPosition;
-        Vector3 puzzlePiecePosition;
         switch (context.phase)
         {
             case InputActionPhase.Performed:
-                handPosition = puzzlerHand.trackedReference.position;
-                puzzlePiecePosition = puzzlePiece.startingPosition.Value;
-                Vector3 newPosition = new Vector3(handPosition.x, handPosition.y, puzzlePiecePosition.z);
-                
-                // The hand's full tracked position is passed; newPosition, which keeps the piece's
-                // starting z, is not used.
                 puzzlePiece.HandleMove(puzzlerHand.trackedReference.position);
                 break;
             default:

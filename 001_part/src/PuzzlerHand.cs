@@ -63,8 +63,7 @@ public class PuzzlerHand : MonoBehaviour
                 RaycastHit hit;
 
                 if (Physics.Raycast(ray, out hit, lineRendererDistance, LayerMask.GetMask("UI")) && hit.collider.gameObject.GetComponent<Button>() != null) {
-                    var buttonObj = hit.collider.gameObject.GetComponent<Button>().onClick;
-                    buttonObj.Invoke();
+                    hit.collider.gameObject.GetComponent<Button>().onClick.Invoke();
                 } else if (Physics.Raycast(ray, out hit, lineRendererDistance, LayerMask.GetMask("Puzzle Box Container")) && hit.collider.gameObject.GetComponent<PuzzlePiece>() != null)
                 {
                     GetComponentInParent<PuzzlerController>().ChoosePuzzleBoxPiece(hit.collider.gameObject.GetComponent<PuzzlePiece>());

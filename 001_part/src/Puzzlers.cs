@@ -137,12 +137,10 @@ public class Puzzlers : NetworkBehaviour
     [ServerRpc(RequireOwnership = false)]
     private void NetworkSpawnServerRpc(ulong lobbyClientId, ulong clientId)
     {
-        QueuePosition _queuePosition = new QueuePosition {
+        SetupUI.Singleton.AddQueuePosition(new QueuePosition {
             lobbyClientId = lobbyClientId,
             clientId = clientId,
-        };
-
-        SetupUI.Singleton.AddQueuePosition(_queuePosition);
+        });
     }
 
     public override void OnNetworkSpawn()

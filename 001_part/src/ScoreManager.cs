@@ -94,7 +94,6 @@ public class Scoreboard {
     public int highScore {
         get {
             try {
-                var mode = LevelManager.Singleton.mode;
                 return scores.Max(x => x.totalScore);
             } catch (InvalidOperationException) {
                 return 0;

@@ -50,9 +50,7 @@ public class SecurityManager : MonoBehaviour
         using var decryptor = myAes.CreateDecryptor();
         byte[] decryptedData = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
 
-        string decryptedString = Encoding.UTF8.GetString(decryptedData);
-
-        return decryptedString;
+        return Encoding.UTF8.GetString(decryptedData);
     }
 
     public string Compress(string inputData)
